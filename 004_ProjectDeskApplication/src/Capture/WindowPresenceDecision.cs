@@ -1,0 +1,53 @@
+using ProjectDesk.Domain.Enums;
+
+namespace ProjectDesk.Application.Capture;
+
+/// <summary>Pure decision rules for layout entry presence over many captures.</summary>
+public static class WindowPresenceDecision
+{
+    /// <summary>
+    /// A missing window moves queued, launching and placed members to Unmatched. A member that is
+    /// still Placing keeps that state, and all other states are unchanged.
+    /// </summary>
+    public static LayoutEntryState OnMissing(LayoutEntryState current) => current switch
+    {
+        LayoutEntryState.LaunchQueued or LayoutEntryState.Launching or LayoutEntryState.Placed =>
+            LayoutEntryState.Unmatched,
+        LayoutEntryState.Placing => LayoutEntryState.Placing,
+        _ => current
+    };
+
+    /// <summary>
+    /// The window came back: queued, placing, unmatched and closed members are Placed again.
+    /// All other states are left untouched.
+    /// </summary>
+    public static LayoutEntryState OnReappear(LayoutEntryState current) => current switch
+    {
+        LayoutEntryState.LaunchQueued or LayoutEntryState.Placing or LayoutEntryState.Unmatched
+            or LayoutEntryState.Closed => LayoutEntryState.Placed,
+        _ => current
+    };
+
+    /// <summary>
+    /// True when an Unmatched member has been missing for at least the threshold and should be confirmed Closed.
+    /// </summary>
+    public static bool ShouldConfirmClosed(
+        LayoutEntryState current,
+        DateTimeOffset now,
+        DateTimeOffset? missingSince,
+        TimeSpan threshold) => current == LayoutEntryState.Unmatched
+        && missingSince.HasValue
+        && now - missingSince.Value >= threshold;
+
+    public static LayoutEntryState ConfirmClosed() => LayoutEntryState.Closed;
+
+    /// <summary>
+    /// Only PlacementFailed counts; a failed launch is not a placement failure.
+    /// </summary>
+    public static bool IsPlacementFailure(LayoutEntryState state) => state == LayoutEntryState.PlacementFailed;
+
+    /// <summary>True unless the member's launch failed or its window is confirmed closed.</summary>
+    public static bool IsActiveSessionMember(LayoutEntryState state) =>
+        state is not LayoutEntryState.Closed
+            and not LayoutEntryState.LaunchFailed;
+}
