@@ -51,13 +51,12 @@ public sealed class ChromiumAdapter : IApplicationAdapter
         // Nothing is launched here; the plan only waits up to 90 seconds for the browser to reopen
         // its own session.
         return Task.FromResult(new LaunchPlan(
-            ExecutablePath: null,
+            Executable: null,
             Arguments: null,
             WorkingDirectory: null,
-            StartupTimeout: TimeSpan.FromSeconds(90),
-            WaitForNewWindow: false,
-            RequiresUserAuthentication: true,
-            AdapterData: null));
+            WaitTimeout: TimeSpan.FromSeconds(90),
+            RequiresUserLaunch: true,
+            PreferExistingWindows: true));
     }
 
     public Task<AdapterLaunchResult> LaunchAsync(LaunchPlan plan, CancellationToken cancellationToken = default)
@@ -68,7 +67,7 @@ public sealed class ChromiumAdapter : IApplicationAdapter
         // of this adapter starting it.
         return Task.FromResult(new AdapterLaunchResult(
             Success: true,
-            ErrorMessage: "Aguardando o Chrome restaurar a própria sessão."));
+            Message: "Aguardando o Chrome restaurar a própria sessão."));
     }
 
     public double ScoreCandidate(WindowSnapshot snapshot, AdapterWindowInfo candidate, ContentDescriptor? candidateContent = null)
@@ -131,8 +130,8 @@ public sealed class ChromiumAdapter : IApplicationAdapter
         // needs a connected Native Messaging extension.
         return Task.FromResult(new AdapterLaunchResult(
             Success: true,
-            ErrorMessage: "A restauração detalhada das abas requer uma extensão Native Messaging conectada.",
-            Pid: null,
+            Message: "A restauração detalhada das abas requer uma extensão Native Messaging conectada.",
+            ProcessId: null,
             Hwnd: candidate.Hwnd));
     }
 

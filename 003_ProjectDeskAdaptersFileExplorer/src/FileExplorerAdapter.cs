@@ -28,7 +28,7 @@ public sealed class FileExplorerAdapter : IApplicationAdapter
             : JsonSerializer.Serialize(new { folderPath });
         var contentKey = string.IsNullOrWhiteSpace(folderPath)
             ? null
-            : LogicalWindowKey.ForExplorer(folderPath);
+            : LogicalWindowKey.ForExplorer(folderPath, 0);
 
         // A descriptor is always returned; with no path, ContentKey and payload are null but the
         // content type stays set.
@@ -46,9 +46,7 @@ public sealed class FileExplorerAdapter : IApplicationAdapter
                 Executable: null,
                 Arguments: null,
                 WorkingDirectory: null,
-                MaxRestoreWait: TimeSpan.FromSeconds(20),
-                MatchByProcess: false,
-                FallbackShell: true));
+                WaitTimeout: TimeSpan.FromSeconds(20)));
         }
 
         // Quoting keeps a path with spaces as a single argument to explorer.exe.
@@ -57,9 +55,7 @@ public sealed class FileExplorerAdapter : IApplicationAdapter
             Executable: "explorer.exe",
             Arguments: quoted,
             WorkingDirectory: null,
-            MaxRestoreWait: TimeSpan.FromSeconds(15),
-            MatchByProcess: false,
-            FallbackShell: false));
+            WaitTimeout: TimeSpan.FromSeconds(15)));
     }
 
     public Task<AdapterLaunchResult> LaunchAsync(LaunchPlan plan, CancellationToken cancellationToken = default)
@@ -74,7 +70,7 @@ public sealed class FileExplorerAdapter : IApplicationAdapter
             });
 
             return Task.FromResult(new AdapterLaunchResult(
-                Succeeded: proc is not null,
+                Success: proc is not null,
                 Message: proc is null ? "Falha ao iniciar o Explorador de Arquivos." : null,
                 ProcessId: proc?.Id));
         }
@@ -107,9 +103,9 @@ public sealed class FileExplorerAdapter : IApplicationAdapter
     public Task<AdapterLaunchResult> RestoreInternalStateAsync(WindowSnapshot snapshot, AdapterWindowInfo candidate, CancellationToken cancellationToken = default)
     {
         return Task.FromResult(new AdapterLaunchResult(
-            Succeeded: true,
+            Success: true,
             Message: "O Explorador de Arquivos não expõe estado interno adicional.",
-            TargetWindowHwnd: candidate.Hwnd));
+            Hwnd: candidate.Hwnd));
     }
 
     private static string? TryGetFolderPath(nint hwnd)

@@ -349,9 +349,10 @@ public static class DisplayDeviceIdentity
             return;
 
         // Splits on backslashes and keeps alphanumeric parts; e.g. "MONITOR\GSM5B7F\{...}" yields
-        // manufacturer "GSM" and model "5B7F" from its first such part.
+        // manufacturer "GSM" and model "5B7F" from its first such part after the enumerator
+        // ("MONITOR", "PCI"), which is skipped.
         var parts = hardwareId.Split('\\', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
-        foreach (var part in parts)
+        foreach (var part in parts.Skip(1))
         {
             if (part.Length >= 3 && part.All(char.IsLetterOrDigit))
             {

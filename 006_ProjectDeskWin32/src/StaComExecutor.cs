@@ -16,10 +16,10 @@ public sealed class StaComExecutor : IDisposable
     private WorkItem? _stalled;
     private volatile bool _disposed;
 
-    public StaComExecutor(TimeSpan? defaultTimeout = null, string threadName = "ComWorker-STA", Action<string, Exception?>? log = null)
+    public StaComExecutor(TimeSpan? callTimeout = null, string threadName = "ComWorker-STA", Action<string, Exception?>? onFailure = null)
     {
-        _defaultTimeout = defaultTimeout ?? TimeSpan.FromSeconds(3);
-        _log = log;
+        _defaultTimeout = callTimeout ?? TimeSpan.FromSeconds(3);
+        _log = onFailure;
         var thread = new Thread(RunLoop) { Name = threadName, IsBackground = true };
         thread.SetApartmentState(ApartmentState.STA);
         thread.Start();

@@ -126,7 +126,7 @@ public static class WindowActivation
             }
         }
 
-        var found = 0;
+        nint found = 0;
         EnumWindows(
             (hwnd, _) =>
             {

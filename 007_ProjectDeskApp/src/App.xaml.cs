@@ -394,7 +394,7 @@ public partial class App : WpfApp
                 if (forceAuto && !previewOnly)
                 {
                     _mainWindow.StatusLine.Text = "Restaurando sessão…";
-                    var result = await _services.Restore.RestoreLatestAsync(RestoreMode.Auto, cts.Token).ConfigureAwait(true);
+                    var result = await _services.Restore.RestoreLatestAsync(RestoreMode.Automatic, cts.Token).ConfigureAwait(true);
                     _mainWindow.ShowRestoreResult(result);
                     _mainWindow.SelectRestoreTab();
                     _mainWindow.RefreshPendingAsync();

@@ -98,7 +98,7 @@ public partial class MainWindow : Window
                 HealthBrush = summary.Health switch
                 {
                     WorkspaceHealth.Healthy => new SolidColorBrush(Color.FromRgb(20, 184, 166)),
-                    WorkspaceHealth.Degraded => new SolidColorBrush(Color.FromRgb(217, 119, 6)),
+                    WorkspaceHealth.Partial => new SolidColorBrush(Color.FromRgb(217, 119, 6)),
                     _ => new SolidColorBrush(Color.FromRgb(220, 38, 38))
                 }
             };

@@ -221,7 +221,7 @@ public partial class MainWindow:Window
     /// </summary>
     static RestoreUiCategory ClassifyRestoreResult(WindowRestoreResult w)
     {
-        if(w.Status==RestoreWindowState.RestoredNow || w.Status==RestoreWindowState.AlreadyOpen)
+        if(w.Status==RestoreWindowState.Succeeded || w.Status==RestoreWindowState.MatchedExisting)
         {
             return RestoreUiCategory.Success;
         }
@@ -261,10 +261,10 @@ public partial class MainWindow:Window
 
         if(w.Status==RestoreWindowState.Pending
             || w.Status==RestoreWindowState.Launching
-            || w.Status==RestoreWindowState.WaitingWindow
-            || w.Status==RestoreWindowState.Placing
-            || w.Status==RestoreWindowState.Reconciling
-            || w.Status==RestoreWindowState.Restoring
+            || w.Status==RestoreWindowState.WaitingForWindow
+            || w.Status==RestoreWindowState.MovingToDesktop
+            || w.Status==RestoreWindowState.RestoringPlacement
+            || w.Status==RestoreWindowState.RestoringInternalState
             || w.Status==RestoreWindowState.RequiresUserAction)
         {
             // A manual-launch message outranks the in-progress state, so a Pending or Launching
@@ -277,7 +277,7 @@ public partial class MainWindow:Window
 
             if(w.Status==RestoreWindowState.Pending
                 || w.Status==RestoreWindowState.Launching
-                || w.Status==RestoreWindowState.WaitingWindow)
+                || w.Status==RestoreWindowState.WaitingForWindow)
             {
                 return RestoreUiCategory.Waiting;
             }
@@ -324,8 +324,8 @@ public partial class MainWindow:Window
 
         // Only in-progress, partial and user-action states count as self-managed; a finished
         // outcome from these adapters is grouped like any other program's.
-        var managedOutcome=w.Status==RestoreWindowState.RestoredNow
-            || w.Status==RestoreWindowState.AlreadyOpen
+        var managedOutcome=w.Status==RestoreWindowState.Succeeded
+            || w.Status==RestoreWindowState.MatchedExisting
             || w.Status==RestoreWindowState.Failed
             || w.Status==RestoreWindowState.Skipped;
 
@@ -407,12 +407,12 @@ public partial class MainWindow:Window
         {
             RestoreWindowState.Pending=>"Pendente",
             RestoreWindowState.Launching=>"Abrindo app",
-            RestoreWindowState.WaitingWindow=>"Aguardando janela",
-            RestoreWindowState.Placing=>"Movendo para área",
-            RestoreWindowState.Reconciling=>"Ajustando posição",
-            RestoreWindowState.Restoring=>"Restaurando estado",
-            RestoreWindowState.RestoredNow=>"Restaurada",
-            RestoreWindowState.AlreadyOpen=>"Já estava aberta",
+            RestoreWindowState.WaitingForWindow=>"Aguardando janela",
+            RestoreWindowState.MovingToDesktop=>"Movendo para área",
+            RestoreWindowState.RestoringPlacement=>"Ajustando posição",
+            RestoreWindowState.RestoringInternalState=>"Restaurando estado",
+            RestoreWindowState.Succeeded=>"Restaurada",
+            RestoreWindowState.MatchedExisting=>"Já estava aberta",
             RestoreWindowState.Partial=>"Parcial",
             RestoreWindowState.Failed=>"Falha",
             RestoreWindowState.Skipped=>"Ignorada",
@@ -459,12 +459,12 @@ public partial class MainWindow:Window
             return Truncate(message,120);
         }
 
-        if(w.Status==RestoreWindowState.AlreadyOpen)
+        if(w.Status==RestoreWindowState.MatchedExisting)
         {
             return"Janela já aberta; área, posição, tamanho e estado conferidos conforme o layout desejado.";
         }
 
-        if(w.Status==RestoreWindowState.RestoredNow)
+        if(w.Status==RestoreWindowState.Succeeded)
         {
             return"Janela localizada e restaurada conforme o layout desejado.";
         }

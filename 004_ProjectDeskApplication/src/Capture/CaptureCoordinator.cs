@@ -70,8 +70,8 @@ public sealed class CaptureCoordinator
                 WindowsBuild = Environment.OSVersion.VersionString,
                 IsAutomatic = isAutomatic,
                 IsHealthy = false,
-                CaptureRole = CaptureRole.PeriodicCapture,
-                CaptureQuality = CaptureQuality.Full
+                CaptureRole = CaptureRole.Observation,
+                CaptureQuality = CaptureQuality.Complete
             };
 
             // Monitors are captured before any window so each window's StableMonitorId can be

@@ -33,7 +33,7 @@ public static class LayoutAdoptionDecision
         // Every unfinished state is carried; Fulfilled and Armed entries are handled separately by
         // MissingFulfilledToPending.
         carryPending = entries.Where(e => e.State is LayoutEntryState.Pending or LayoutEntryState.Restoring
-            or LayoutEntryState.Cancelling or LayoutEntryState.Unresolved or LayoutEntryState.Failed).ToArray();
+            or LayoutEntryState.Cancelling or LayoutEntryState.Ambiguous or LayoutEntryState.Failed).ToArray();
         // Always false and the method always returns true, so the caller's block branch never
         // triggers.
         blockedByFreshPending = false;
@@ -48,7 +48,7 @@ public static class LayoutAdoptionDecision
     public static IReadOnlyList<LayoutIntentEntry> MissingFulfilledToPending(
         IEnumerable<LayoutIntentEntry> previousEntries, IReadOnlySet<string> liveLogicalKeys)
         => previousEntries
-            .Where(e => e.State is LayoutEntryState.Fulfilled or LayoutEntryState.Armed)
+            .Where(e => e.State is LayoutEntryState.Fulfilled)
             .Where(e => !string.IsNullOrWhiteSpace(e.LogicalWindowKey))
             .Where(e => !liveLogicalKeys.Contains(e.LogicalWindowKey))
             .GroupBy(e => e.LogicalWindowKey, StringComparer.OrdinalIgnoreCase)

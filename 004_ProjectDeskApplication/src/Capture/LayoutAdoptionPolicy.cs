@@ -102,7 +102,7 @@ public sealed class LayoutAdoptionPolicy
             if (snapshot is null || active?.SnapshotId == snapshot.Id)
                 return; // Nothing observed, or already bound to the latest observed snapshot; nothing to adopt.
 
-            if (snapshot.CaptureQuality == CaptureQuality.Degraded)
+            if (snapshot.CaptureQuality == CaptureQuality.Partial)
                 return; // Never adopt a degraded capture as the new desired composition.
 
             if (active is null)
@@ -119,13 +119,13 @@ public sealed class LayoutAdoptionPolicy
                 // The snapshot is saved with the ActiveLayoutSource role before activation, so the
                 // layout can reference a persisted row.
                 var initial = snapshot;
-                initial.CaptureRole = CaptureRole.ActiveLayoutSource;
+                initial.CaptureRole = CaptureRole.StableLayout;
                 await _snapshots.SaveCurrentStateAsync(initial, cancellationToken).ConfigureAwait(false);
                 // Creating the first automatic active layout never promotes it as a rollback point:
                 // an empty bootstrap baseline (e.g. an elevated test start that saw zero app windows)
                 // must not hide the operator's last REAL healthy state. A healthy capture is kept as a
                 // last-resort checkpoint only while no healthy state exists yet.
-                if (initial.CaptureQuality != CaptureQuality.Degraded
+                if (initial.CaptureQuality != CaptureQuality.Partial
                     && await _snapshots.GetLatestHealthyAsync(cancellationToken).ConfigureAwait(false) is null)
                 {
                     // Marked healthy only when no healthy state exists yet, so a later bootstrap
@@ -171,7 +171,7 @@ public sealed class LayoutAdoptionPolicy
             var missingFulfilled = LayoutAdoptionDecision.MissingFulfilledToPending(
                 active.Entries, snapshotLogicalKeys);
 
-            snapshot.CaptureRole = CaptureRole.ActiveLayoutSource;
+            snapshot.CaptureRole = CaptureRole.StableLayout;
             // Persist before activation; if this save throws, the catch logs it and the active
             // layout stays as it was.
             await _snapshots.SaveCurrentStateAsync(snapshot, cancellationToken).ConfigureAwait(false);

@@ -359,7 +359,7 @@ public sealed class WindowMonitorService : IDisposable
                 Id = closed.SessionSnapshotId == Guid.Empty ? Guid.NewGuid() : closed.SessionSnapshotId,
                 WindowSnapshots = { closed }
             };
-            await _placementLearning.LearnFromSnapshotAsync(snapshot, origin: PlacementOrigin.LearnedBeforeClose).ConfigureAwait(false);
+            await _placementLearning.LearnFromSnapshotAsync(snapshot, origin: PlacementOrigin.CloseObserved).ConfigureAwait(false);
         }
         catch (Exception ex)
         {

@@ -11,8 +11,8 @@ public static class WindowPresenceDecision
     /// </summary>
     public static LayoutEntryState OnMissing(LayoutEntryState current) => current switch
     {
-        LayoutEntryState.LaunchQueued or LayoutEntryState.Launching or LayoutEntryState.Placed =>
-            LayoutEntryState.Unmatched,
+        LayoutEntryState.LaunchQueued or LayoutEntryState.Launching or LayoutEntryState.Present =>
+            LayoutEntryState.MissingObserved,
         LayoutEntryState.Placing => LayoutEntryState.Placing,
         _ => current
     };
@@ -23,8 +23,8 @@ public static class WindowPresenceDecision
     /// </summary>
     public static LayoutEntryState OnReappear(LayoutEntryState current) => current switch
     {
-        LayoutEntryState.LaunchQueued or LayoutEntryState.Placing or LayoutEntryState.Unmatched
-            or LayoutEntryState.Closed => LayoutEntryState.Placed,
+        LayoutEntryState.LaunchQueued or LayoutEntryState.Placing or LayoutEntryState.MissingObserved
+            or LayoutEntryState.ClosedConfirmed => LayoutEntryState.Present,
         _ => current
     };
 
@@ -35,11 +35,11 @@ public static class WindowPresenceDecision
         LayoutEntryState current,
         DateTimeOffset now,
         DateTimeOffset? missingSince,
-        TimeSpan threshold) => current == LayoutEntryState.Unmatched
+        TimeSpan threshold) => current == LayoutEntryState.MissingObserved
         && missingSince.HasValue
         && now - missingSince.Value >= threshold;
 
-    public static LayoutEntryState ConfirmClosed() => LayoutEntryState.Closed;
+    public static LayoutEntryState ConfirmClosed() => LayoutEntryState.ClosedConfirmed;
 
     /// <summary>
     /// Only PlacementFailed counts; a failed launch is not a placement failure.
@@ -48,6 +48,6 @@ public static class WindowPresenceDecision
 
     /// <summary>True unless the member's launch failed or its window is confirmed closed.</summary>
     public static bool IsActiveSessionMember(LayoutEntryState state) =>
-        state is not LayoutEntryState.Closed
+        state is not LayoutEntryState.ClosedConfirmed
             and not LayoutEntryState.LaunchFailed;
 }

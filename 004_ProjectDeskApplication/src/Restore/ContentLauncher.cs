@@ -12,7 +12,7 @@ public sealed record ContentLaunchRequest(
     bool UseShellExecute = false,
     string? Reason = null,
     string? LogicalWindowKey = null,
-    RestoreExecutionPolicy Policy = RestoreExecutionPolicy.Safe);
+    RestoreExecutionPolicy Policy = RestoreExecutionPolicy.PlacementOnly);
 
 public sealed record ContentLaunchResult(
     bool Success,

@@ -23,7 +23,7 @@ public static class DesiredLayoutSnapshot
         var orderedWindows = new List<WindowSnapshot>();
         var seen = new HashSet<Guid>();
 
-        foreach (var entry in entries.Where(e => e.State != LayoutEntryState.Excluded))
+        foreach (var entry in entries.Where(e => e.State != LayoutEntryState.Dismissed))
         {
             // The id is recorded as seen before the lookup, so a later duplicate entry is ignored
             // even if the first one had no matching window.
@@ -77,7 +77,7 @@ public static class DesiredLayoutSnapshot
         var entries = windowsById.Values.Select(window => new LayoutIntentEntry
         {
             WindowSnapshotId = window.Id,
-            State = LayoutEntryState.Saved,
+            State = LayoutEntryState.Pending,
         });
 
         return Compose(baseline, entries, windowsById);

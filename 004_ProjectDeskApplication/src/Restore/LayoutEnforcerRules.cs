@@ -84,18 +84,18 @@ public static class LayoutEnforcerRules
     /// </summary>
     public static LayoutEntryState StateFor(LayoutAuditOutcome outcome, LayoutEntryState current) => outcome switch
     {
-        LayoutAuditOutcome.Verified   => LayoutEntryState.Verified,
-        LayoutAuditOutcome.Unresolved => LayoutEntryState.Unresolved,
-        LayoutAuditOutcome.Missing    => LayoutEntryState.Missing,
-        _ => LayoutEntryState.Unplaced,
+        LayoutAuditOutcome.Verified   => LayoutEntryState.Fulfilled,
+        LayoutAuditOutcome.Unresolved => LayoutEntryState.Ambiguous,
+        LayoutAuditOutcome.Missing    => LayoutEntryState.MissingObserved,
+        _ => LayoutEntryState.Pending,
     };
 
     // Pendência (fora do lugar / inconclusivo) precisa de reposicionamento do
     // usuário — nunca pode virar "verificada" sem uma nova atribuição.
     public static bool IsPlaceable(LayoutEntryState state) =>
-        state is LayoutEntryState.Unplaced
-            or LayoutEntryState.Missing
-            or LayoutEntryState.Unresolved;
+        state is LayoutEntryState.Pending
+            or LayoutEntryState.MissingObserved
+            or LayoutEntryState.Ambiguous;
 
     /// <summary>
     /// Missing and any other outcome share the fallback arm.

@@ -40,7 +40,7 @@ public sealed class PolicyGuardedContentLauncher : IContentLauncher
         var policy = _policyOverride?.Invoke() ?? request.Policy;
         // Every policy other than Enforce blocks the launch, returning a failed result instead of
         // throwing.
-        if (policy != RestoreExecutionPolicy.Enforce)
+        if (policy != RestoreExecutionPolicy.ExplicitRestore)
         {
             LogBootstrap.Restore.Warning(
                 "Blocked content launch under {Policy} for {File} ({Reason})",

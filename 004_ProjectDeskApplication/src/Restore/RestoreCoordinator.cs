@@ -307,7 +307,7 @@ public sealed class RestoreCoordinator
                     var windows = new Dictionary<Guid, WindowSnapshot>();
                     // Ignored entries are not loaded. Windows missing from the store are dropped,
                     // and the composed layout may then end up empty.
-                    foreach (var entry in intent.Entries.Where(e => e.State != LayoutEntryState.Ignored))
+                    foreach (var entry in intent.Entries.Where(e => e.State != LayoutEntryState.Dismissed))
                     {
                         var window = await _snapshots.GetWindowByIdAsync(entry.WindowSnapshotId, cancellationToken)
                             .ConfigureAwait(true);
@@ -423,8 +423,8 @@ public sealed class RestoreCoordinator
             var result = await PlaceExistingHwndAsync(
                 saved, snapshot, hwnd, desktopMap, liveDesktops, claimed,
                 cancellationToken: cancellationToken, safeMode: false).ConfigureAwait(true);
-            var restored = result.Status is RestoreWindowState.Restored
-                or RestoreWindowState.ReusedExisting
+            var restored = result.Status is RestoreWindowState.Succeeded
+                or RestoreWindowState.MatchedExisting
                 or RestoreWindowState.Partial;
             if (restored)
             {
@@ -533,7 +533,7 @@ public sealed class RestoreCoordinator
                 .Where(i => i.Enabled && !i.Saved.IsGlobal)
                 .Select(i => i.Saved.ProjectSpaceId)
                 .ToHashSet();
-            Report(ProjectDesk.Domain.Restore.RestoreProgressStage.Reconciling, 0, enabledTotal,
+            Report(ProjectDesk.Domain.Restore.RestoreProgressStage.ReconcilingDesktops, 0, enabledTotal,
                 message: safeMode ? "Safe mode: sem criar áreas virtuais." : "Reconciliando áreas…");
             // In safe mode the reconciler only maps existing desktops and never creates missing
             // ones. The scope covers project spaces of enabled non-global items.
@@ -588,12 +588,12 @@ public sealed class RestoreCoordinator
                 {
                     savedForProgress = item.Saved;
                 }
-                Report(ProjectDesk.Domain.Restore.RestoreProgressStage.Restoring,
+                Report(ProjectDesk.Domain.Restore.RestoreProgressStage.RestoringWindow,
                     processedEnabled, enabledTotal,
                     title: savedForProgress.WindowTitle ?? savedForProgress.ProcessName,
                     message: $"Restaurando {processedEnabled}/{enabledTotal}");
 
-                if (item.Actions.Any(a => a.Kind == PlannedActionKind.SkipAlreadyExact))
+                if (item.Actions.Any(a => a.Kind == PlannedActionKind.Ignore))
                 {
                     results.Add(Result(savedForProgress, RestoreWindowState.Skipped,
                         new WindowMatch(null, null, item.MatchScore, item.MatchClassification, false),
@@ -603,12 +603,11 @@ public sealed class RestoreCoordinator
 
                 // Ambiguity guard: never move among duplicates.
                 if (item.MatchClassification == MatchClassification.Ambiguous
-                    && item.Actions.Any(a => a.Kind == PlannedActionKind.LaunchAndMove))
+                    && item.Actions.Any(a => a.Kind == PlannedActionKind.Launch))
                 {
-                    if (!item.Actions.Any(a => a.Kind is PlannedActionKind.MoveExistingHwnd
-                                                          or PlannedActionKind.MoveExistingExact or PlannedActionKind.MovePlacementWithoutWorkspaceMove))
+                    if (!item.Actions.Any(a => a.Kind is PlannedActionKind.ReuseExisting))
                         {
-                            results.Add(Result(savedForProgress, RestoreWindowState.NeedsUserAction,
+                            results.Add(Result(savedForProgress, RestoreWindowState.RequiresUserAction,
                                 new WindowMatch(null, null, item.MatchScore, item.MatchClassification, false),
                                 item.Summary ?? "Há mais de uma janela compatível; nenhuma foi movida."));
                             continue;
@@ -631,7 +630,7 @@ public sealed class RestoreCoordinator
                 }
             }
 
-            Report(ProjectDesk.Domain.Restore.RestoreProgressStage.Finalizing, enabledTotal, enabledTotal,
+            Report(ProjectDesk.Domain.Restore.RestoreProgressStage.Finishing, enabledTotal, enabledTotal,
                 message: "Ativando layout contínuo…");
 
             var finished = DateTimeOffset.UtcNow;
@@ -676,7 +675,7 @@ public sealed class RestoreCoordinator
             LogBootstrap.Restore.Warning("Restore run {RunId} cancelled.", run.Id);
             run.FinishedAt = DateTimeOffset.UtcNow;
             run.Status = "Cancelled";
-            run.RestoredWindows = results.Count(r => r.Status is RestoreWindowState.Restored or RestoreWindowState.ReusedExisting);
+            run.RestoredWindows = results.Count(r => r.Status is RestoreWindowState.Succeeded or RestoreWindowState.MatchedExisting);
             run.PartialWindows = results.Count(r => r.Status == RestoreWindowState.Partial);
             run.FailedWindows = results.Count(r => r.Status == RestoreWindowState.Failed);
             run.DetailsJson = JsonSerializer.Serialize(results);
@@ -717,7 +716,7 @@ public sealed class RestoreCoordinator
             // In the failure path, every planned window that was not restored or reused counts as
             // failed, including items never reached. Example: 10 planned and 3 restored gives 7
             // failed.
-            run.FailedWindows = run.TotalWindows - results.Count(r => r.Status is RestoreWindowState.Restored or RestoreWindowState.ReusedExisting);
+            run.FailedWindows = run.TotalWindows - results.Count(r => r.Status is RestoreWindowState.Succeeded or RestoreWindowState.MatchedExisting);
             await _runs.UpsertAsync(run, CancellationToken.None).ConfigureAwait(true);
             Report(ProjectDesk.Domain.Restore.RestoreProgressStage.Failed, results.Count, enabledTotal, message: exception.Message);
             return RestoreResult.FromWindowResults(run.Id, snapshot.Id, started, run.FinishedAt,
@@ -752,7 +751,7 @@ public sealed class RestoreCoordinator
         if (claimed.Contains(hwnd))
         {
             return Result(saved, RestoreWindowState.Skipped,
-                new WindowMatch(null, null, 0, MatchClassification.NoMatch, false), "HWND já atribuído a outra entrada.");
+                new WindowMatch(null, null, 0, MatchClassification.None, false), "HWND já atribuído a outra entrada.");
         }
 
         if (_geometryResolver is not null)
@@ -761,7 +760,7 @@ public sealed class RestoreCoordinator
         }
 
         var adapter = _adapters.FirstOrDefault(a => a.AdapterId == saved.AdapterId);
-        var match = new WindowMatch(_windows.GetWindow(hwnd), adapter, 1.0, MatchClassification.ExactHandle, CanAutoMove: true);
+        var match = new WindowMatch(_windows.GetWindow(hwnd), adapter, 1.0, MatchClassification.Secure, CanAutoMove: true);
         try
         {
             string? safeNote = null;
@@ -818,7 +817,7 @@ public sealed class RestoreCoordinator
             // Only a successful placement claims the HWND. On an exception the result is Partial
             // and the handle stays unclaimed in this method.
             claimed.Add(hwnd);
-            return Result(saved, RestoreWindowState.Restored, match, safeNote, hwnd);
+            return Result(saved, RestoreWindowState.Succeeded, match, safeNote, hwnd);
         }
         catch (Exception exception)
         {
@@ -831,7 +830,7 @@ public sealed class RestoreCoordinator
     /// wording of the "ainda não apareceu" messages stops them counting as pending.
     /// </summary>
     private static bool IsDeferredCandidate(WindowRestoreResult result) =>
-        result.Status == RestoreWindowState.NeedsUserAction
+        result.Status == RestoreWindowState.RequiresUserAction
         && result.Message?.Contains("ainda não apareceu", StringComparison.OrdinalIgnoreCase) == true;
 
     private async Task<WindowRestoreResult> RestoreWindowAsync(
@@ -848,7 +847,7 @@ public sealed class RestoreCoordinator
         if (ProjectDeskWindow.IsLayoutNoise(saved.ProcessName, saved.ExecutablePath, saved.WindowTitle, saved.WindowClass))
         {
             return Result(saved, RestoreWindowState.Skipped,
-                new WindowMatch(null, null, 0, MatchClassification.NoMatch, false), "Janela auxiliar do sistema ignorada.");
+                new WindowMatch(null, null, 0, MatchClassification.None, false), "Janela auxiliar do sistema ignorada.");
         }
 
         if (ProjectDeskWindow.IsSelfMainWindow(saved.ProcessName, saved.ExecutablePath, saved.WindowTitle))
@@ -863,8 +862,8 @@ public sealed class RestoreCoordinator
                 cancellationToken).ConfigureAwait(true);
             if (selfHwnd is null)
             {
-                return Result(saved, RestoreWindowState.NeedsUserAction,
-                    new WindowMatch(null, null, 0, MatchClassification.NoMatch, false),
+                return Result(saved, RestoreWindowState.RequiresUserAction,
+                    new WindowMatch(null, null, 0, MatchClassification.None, false),
                     "Janela do WorkspaceRestore ainda não disponível para mover.");
             }
 
@@ -875,7 +874,7 @@ public sealed class RestoreCoordinator
         if (ProjectDeskWindow.IsSelfOverlay(saved.WindowTitle))
         {
             return Result(saved, RestoreWindowState.Skipped,
-                new WindowMatch(null, null, 0, MatchClassification.NoMatch, false), "Overlay do WorkspaceRestore ignorado.");
+                new WindowMatch(null, null, 0, MatchClassification.None, false), "Overlay do WorkspaceRestore ignorado.");
         }
 
         var desktopId = ResolveTargetDesktop(saved, projectToDesktop, liveDesktops);
@@ -885,7 +884,7 @@ public sealed class RestoreCoordinator
         // window is not repositioned.
         if (match.Candidate is not null && !match.UniquelyIdentified)
         {
-            return Result(saved, RestoreWindowState.NeedsUserAction, match,
+            return Result(saved, RestoreWindowState.RequiresUserAction, match,
                 "Há mais de uma janela compatível; nenhuma foi movida.");
         }
 
@@ -913,7 +912,7 @@ public sealed class RestoreCoordinator
                     var selfHwnd = await WaitForWindowAsync(saved, null, TimeSpan.FromMilliseconds(400), claimed, cancellationToken, desktopId).ConfigureAwait(true);
                     if (selfHwnd is null)
                     {
-                        return Result(saved, RestoreWindowState.NeedsUserAction, match,
+                        return Result(saved, RestoreWindowState.RequiresUserAction, match,
                             "Janela ainda não apareceu (o app deve restaurar a própria sessão). Nenhuma nova instância foi iniciada.");
                     }
 
@@ -922,7 +921,7 @@ public sealed class RestoreCoordinator
                 }
                 else
                 {
-                    return Result(saved, RestoreWindowState.NeedsUserAction, match,
+                    return Result(saved, RestoreWindowState.RequiresUserAction, match,
                         "Janela ainda não apareceu (o app deve restaurar a própria sessão). Nenhuma nova instância foi iniciada.");
                 }
             }
@@ -933,7 +932,7 @@ public sealed class RestoreCoordinator
                     var existing = await WaitForWindowAsync(saved, null, TimeSpan.FromMilliseconds(400), claimed, cancellationToken, desktopId).ConfigureAwait(true);
                     if (existing is null)
                     {
-                return Result(saved, RestoreWindowState.NeedsUserAction, match,
+                return Result(saved, RestoreWindowState.RequiresUserAction, match,
                     "Janela ainda não apareceu (o app deve restaurar a própria sessão). Nenhuma nova instância foi iniciada.");
                     }
 
@@ -962,7 +961,7 @@ public sealed class RestoreCoordinator
                         return Result(
                             saved,
                             plan.RequiresUserLaunch
-                                ? RestoreWindowState.NeedsUserAction
+                                ? RestoreWindowState.RequiresUserAction
                                 : RestoreWindowState.Failed,
                             match,
                             launchResult.Message);
@@ -1048,7 +1047,7 @@ public sealed class RestoreCoordinator
                 await adapter.RestoreInternalStateAsync(saved, window, cancellationToken).ConfigureAwait(true);
             }
 
-            return Result(saved, launched ? RestoreWindowState.Restored : RestoreWindowState.ReusedExisting,
+            return Result(saved, launched ? RestoreWindowState.Succeeded : RestoreWindowState.MatchedExisting,
                 match, safeNote, hwnd);
         }
         catch (Exception exception)

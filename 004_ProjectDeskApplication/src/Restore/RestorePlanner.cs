@@ -105,7 +105,7 @@ public sealed class RestorePlanner
             // their own DesktopNotFound alert if they resolve to no target.
             if (!string.IsNullOrWhiteSpace(space.Name))
                 globalAlerts.Add(new RestorePlanAlert(
-                    PlanAlertKind.DesktopNotFound,
+                    PlanAlertKind.MissingDesktop,
                     $"Área de trabalho '{space.Name}' não encontrada (não será recriada automaticamente)."));
         }
 
@@ -157,7 +157,7 @@ public sealed class RestorePlanner
         // The first branch covers a missing target and the second covers a placeholder target. A
         // global window with no target gets neither, and planning goes on either way.
         if (targetDesktop is null && !globalWindow)
-            alerts.Add(new RestorePlanAlert(PlanAlertKind.DesktopNotFound,
+            alerts.Add(new RestorePlanAlert(PlanAlertKind.MissingDesktop,
                 "Área virtual de destino ausente ou ainda não criada."));
         else if (targetDesktop is { } desiredDesktop && !liveDesktops.ContainsKey(desiredDesktop))
             actions.Add(new RestorePlanAction(PlannedActionKind.CreateDesktop,
@@ -172,7 +172,7 @@ public sealed class RestorePlanner
         {
             actions.Add(new RestorePlanAction(PlannedActionKind.Ignore, "Janela auxiliar/overlay ignorada."));
             return Item(saved, adapterId, targetDesktop, targetDesktopName, monitorKey, null, 0,
-                MatchClassification.Unknown, actions, alerts, "Ignorada.");
+                MatchClassification.None, actions, alerts, "Ignorada.");
         }
 
         if (ProjectDeskWindow.IsSelfMainWindow(saved.ProcessName, saved.ExecutablePath, saved.WindowTitle))
@@ -185,9 +185,9 @@ public sealed class RestorePlanner
             if (live is null)
             {
                 actions.Add(new RestorePlanAction(PlannedActionKind.WaitForWindow));
-                actions.Add(new RestorePlanAction(PlannedActionKind.SkipWithWarning, "Janela do WorkspaceRestore ainda não disponível."));
+                actions.Add(new RestorePlanAction(PlannedActionKind.RequireUserAction, "Janela do WorkspaceRestore ainda não disponível."));
                 return Item(saved, adapterId, targetDesktop, targetDesktopName, monitorKey, null, 0,
-                    MatchClassification.Unknown, actions, alerts, "Aguardar janela própria.");
+                    MatchClassification.None, actions, alerts, "Aguardar janela própria.");
             }
 
             claimed.Add(live.Hwnd);
@@ -196,7 +196,7 @@ public sealed class RestorePlanner
             // keeps the same order as the matcher branch: reuse first, then move and restore.
             actions.Insert(0, new RestorePlanAction(PlannedActionKind.ReuseExisting, $"HWND 0x{live.Hwnd:X}"));
             return Item(saved, adapterId, targetDesktop, targetDesktopName, monitorKey, live.Hwnd, 1,
-                MatchClassification.Strong, actions, alerts, "Reutilizar janela do WorkspaceRestore.");
+                MatchClassification.Secure, actions, alerts, "Reutilizar janela do WorkspaceRestore.");
         }
 
         var match = await _matcher.MatchAsync(saved, liveWindows, cancellationToken, claimed, targetDesktop)
@@ -209,7 +209,7 @@ public sealed class RestorePlanner
         {
             alerts.Add(new RestorePlanAlert(PlanAlertKind.AmbiguousMatch,
                 "Há mais de uma janela compatível; ignorada por segurança."));
-            actions.Add(new RestorePlanAction(PlannedActionKind.SkipWithWarning, "Match ambíguo."));
+            actions.Add(new RestorePlanAction(PlannedActionKind.RequireUserAction, "Match ambíguo."));
             return Item(saved, adapterId, targetDesktop, targetDesktopName, monitorKey, match.Candidate.Hwnd,
                 match.Score, MatchClassification.Ambiguous, actions, alerts,
                 "Match ambíguo — desmarcada por segurança.", enabled: false);
@@ -241,7 +241,7 @@ public sealed class RestorePlanner
         if (adapter is null)
         {
             alerts.Add(new RestorePlanAlert(PlanAlertKind.AdapterUnavailable, "Adaptador não disponível."));
-            actions.Add(new RestorePlanAction(PlannedActionKind.SkipWithWarning));
+            actions.Add(new RestorePlanAction(PlannedActionKind.RequireUserAction));
             return Item(saved, adapterId, targetDesktop, targetDesktopName, monitorKey, null, match.Score,
                 match.Classification, actions, alerts, "Adaptador ausente.");
         }
@@ -256,7 +256,7 @@ public sealed class RestorePlanner
         catch (Exception ex)
         {
             alerts.Add(new RestorePlanAlert(PlanAlertKind.LaunchFailed, ex.Message));
-            actions.Add(new RestorePlanAction(PlannedActionKind.SkipWithWarning, ex.Message));
+            actions.Add(new RestorePlanAction(PlannedActionKind.RequireUserAction, ex.Message));
             return Item(saved, adapterId, targetDesktop, targetDesktopName, monitorKey, null, match.Score,
                 match.Classification, actions, alerts, "Falha ao montar plano de lançamento.");
         }
@@ -270,7 +270,7 @@ public sealed class RestorePlanner
         {
             actions.Add(new RestorePlanAction(PlannedActionKind.WaitForWindow,
                 "Aguardar o aplicativo restaurar a própria sessão."));
-            actions.Add(new RestorePlanAction(PlannedActionKind.SkipWithWarning,
+            actions.Add(new RestorePlanAction(PlannedActionKind.RequireUserAction,
                 "Janela ainda não apareceu; nenhuma nova instância será iniciada."));
             return Item(saved, adapterId, targetDesktop, targetDesktopName, monitorKey, null, match.Score,
                 match.Classification, actions, alerts, "Aguardar janela do aplicativo.");
@@ -285,12 +285,12 @@ public sealed class RestorePlanner
             // exposed a command line.
             if (!string.IsNullOrWhiteSpace(saved.ExecutablePath)
                 && !File.Exists(saved.ExecutablePath))
-                alerts.Add(new RestorePlanAlert(PlanAlertKind.AppExecutableMissing,
+                alerts.Add(new RestorePlanAlert(PlanAlertKind.MissingExecutable,
                     $"Executável inexistente: {saved.ExecutablePath}"));
             else
                 alerts.Add(new RestorePlanAlert(PlanAlertKind.AdapterUnavailable,
                     "Comando de lançamento não configurado ou requer ação do usuário."));
-            actions.Add(new RestorePlanAction(PlannedActionKind.SkipWithWarning));
+            actions.Add(new RestorePlanAction(PlannedActionKind.RequireUserAction));
             return Item(saved, adapterId, targetDesktop, targetDesktopName, monitorKey, null, match.Score,
                 match.Classification, actions, alerts, "Requer lançamento manual.");
         }
@@ -301,9 +301,9 @@ public sealed class RestorePlanner
             && !launch.Executable.StartsWith("shell:", StringComparison.OrdinalIgnoreCase)
             && !string.Equals(launch.Executable, "explorer.exe", StringComparison.OrdinalIgnoreCase))
         {
-            alerts.Add(new RestorePlanAlert(PlanAlertKind.AppExecutableMissing,
+            alerts.Add(new RestorePlanAlert(PlanAlertKind.MissingExecutable,
                 $"Executável inexistente: {launch.Executable}"));
-            actions.Add(new RestorePlanAction(PlannedActionKind.SkipWithWarning));
+            actions.Add(new RestorePlanAction(PlannedActionKind.RequireUserAction));
             return Item(saved, adapterId, targetDesktop, targetDesktopName, monitorKey, null, match.Score,
                 match.Classification, actions, alerts, "Executável ausente.");
         }
@@ -313,7 +313,7 @@ public sealed class RestorePlanner
         // Launched count only in label.
         var openPath = LooksLikeOpenPathOrUrl(launch);
         actions.Add(new RestorePlanAction(
-            openPath ? PlannedActionKind.OpenPath : PlannedActionKind.LaunchNew,
+            openPath ? PlannedActionKind.OpenPathOrUrl : PlannedActionKind.Launch,
             $"{launch.Executable} {launch.Arguments}".Trim()));
         actions.Add(new RestorePlanAction(PlannedActionKind.WaitForWindow));
         AddPlacementActions(actions, saved, targetDesktop);
@@ -331,10 +331,10 @@ public sealed class RestorePlanner
         // A global window never gets MoveToDesktop, even with a target. It still gets monitor and
         // state actions.
         if (targetDesktop is not null && !saved.IsGlobal)
-            actions.Add(new RestorePlanAction(PlannedActionKind.MoveToDesktop,
+            actions.Add(new RestorePlanAction(PlannedActionKind.Move,
                 targetDesktop.Value.ToString("D")));
-        actions.Add(new RestorePlanAction(PlannedActionKind.MoveToMonitor));
-        actions.Add(new RestorePlanAction(PlannedActionKind.Restore,
+        actions.Add(new RestorePlanAction(PlannedActionKind.Resize));
+        actions.Add(new RestorePlanAction(PlannedActionKind.SetWindowState,
             saved.IsMaximized ? "Maximized" : saved.IsMinimized ? "Minimized" : "Normal"));
     }
 
@@ -358,7 +358,7 @@ public sealed class RestorePlanner
 
         if (target is null)
         {
-            alerts.Add(new RestorePlanAlert(PlanAlertKind.MonitorMissing,
+            alerts.Add(new RestorePlanAlert(PlanAlertKind.MissingMonitor,
                 $"Monitor '{saved.MonitorKey}' ausente; será usado fallback."));
             // The unmatched saved key is returned as-is, so consumers may receive a key that no
             // current monitor has.
@@ -445,13 +445,13 @@ public sealed class RestorePlanner
         {
             Reused = items.Count(i => i.Enabled && Has(i, PlannedActionKind.ReuseExisting)),
             Launched = items.Count(i => i.Enabled
-                && (Has(i, PlannedActionKind.LaunchNew) || Has(i, PlannedActionKind.OpenPath))),
-            Moved = items.Count(i => i.Enabled && Has(i, PlannedActionKind.MoveToDesktop)),
+                && (Has(i, PlannedActionKind.Launch) || Has(i, PlannedActionKind.OpenPathOrUrl))),
+            Moved = items.Count(i => i.Enabled && Has(i, PlannedActionKind.Move)),
             Ambiguous = items.Count(i => i.MatchClassification == MatchClassification.Ambiguous),
             Ignored = items.Count(i => Has(i, PlannedActionKind.Ignore) || !i.Enabled),
-            RequireUser = items.Count(i => i.Enabled && Has(i, PlannedActionKind.SkipWithWarning)),
+            RequireUser = items.Count(i => i.Enabled && Has(i, PlannedActionKind.RequireUserAction)),
             Errors = items.Count(i => i.Alerts.Any(a =>
-                a.Kind is PlanAlertKind.AppExecutableMissing or PlanAlertKind.LaunchFailed)),
+                a.Kind is PlanAlertKind.MissingExecutable or PlanAlertKind.LaunchFailed)),
             CreateDesktop = desktopActions.Count(a => a.Kind == PlannedActionKind.CreateDesktop),
             WaitForWindow = items.Count(i => i.Enabled && Has(i, PlannedActionKind.WaitForWindow)),
         };

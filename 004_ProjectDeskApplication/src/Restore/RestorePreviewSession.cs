@@ -99,12 +99,12 @@ public sealed class RestorePreviewSession
     {
         return new RestorePlanCounters
         {
-            Reused = rows.Count(r => HasEnabledAction(r, PlannedActionKind.Reuse)),
-            Launched = rows.Count(r => HasEnabledAction(r, PlannedActionKind.Launch) || HasEnabledAction(r, PlannedActionKind.Open)),
+            Reused = rows.Count(r => HasEnabledAction(r, PlannedActionKind.ReuseExisting)),
+            Launched = rows.Count(r => HasEnabledAction(r, PlannedActionKind.Launch) || HasEnabledAction(r, PlannedActionKind.OpenPathOrUrl)),
             Moved = rows.Count(r => HasEnabledAction(r, PlannedActionKind.Move)),
             Ambiguous = rows.Count(r => r.IsEnabled && r.PlanItem.MatchClassification == Domain.Matching.MatchClassification.Ambiguous),
             Ignored = rows.Count(r => !r.IsEnabled || r.PlanItem.Actions.Any(a => a.Kind == PlannedActionKind.Ignore)),
-            RequireUser = rows.Count(r => HasEnabledAction(r, PlannedActionKind.RequireUser)),
+            RequireUser = rows.Count(r => HasEnabledAction(r, PlannedActionKind.RequireUserAction)),
             Errors = rows.Count(r =>
                 r.IsEnabled && r.PlanItem.Alerts.Any(a =>
                     a.Kind is PlanAlertKind.MissingExecutable or PlanAlertKind.ElevatedOrInaccessible)),
@@ -182,15 +182,15 @@ public sealed class RestorePreviewRow
 
         var labels = actions.Select(static a => a.Kind switch
         {
-            PlannedActionKind.Reuse => "Reutilizar",
+            PlannedActionKind.ReuseExisting => "Reutilizar",
             PlannedActionKind.Move => "Mover",
             PlannedActionKind.Resize => "Redimensionar",
-            PlannedActionKind.Restore => "Estado",
+            PlannedActionKind.SetWindowState => "Estado",
             PlannedActionKind.Launch => "Iniciar",
-            PlannedActionKind.Open => "Abrir",
+            PlannedActionKind.OpenPathOrUrl => "Abrir",
             PlannedActionKind.CreateDesktop => "Criar área",
             PlannedActionKind.WaitForWindow => "Aguardar",
-            PlannedActionKind.RequireUser => "Ação do usuário",
+            PlannedActionKind.RequireUserAction => "Ação do usuário",
             PlannedActionKind.Ignore => "Ignorar",
             _ => a.Kind.ToString(),
         });
@@ -205,8 +205,8 @@ public sealed class RestorePreviewRow
         PlanAlertKind.MissingMonitor => "Monitor ausente",
         PlanAlertKind.MissingDesktop => "Desktop ausente",
         PlanAlertKind.MissingExecutable => "Executável inexistente",
-        PlanAlertKind.MissingLaunchRule => "Sem regra de lançamento",
-        PlanAlertKind.GroupRemap => "Possível duplicata",
+        PlanAlertKind.NoLaunchRule => "Sem regra de lançamento",
+        PlanAlertKind.PossibleDuplicate => "Possível duplicata",
         PlanAlertKind.ElevatedOrInaccessible => "Elevado/inacessível",
         _ => kind.ToString(),
     };

@@ -218,7 +218,7 @@ public sealed class WindowMatcher
         {
             // No adapter means no candidate or adapter can be reported; callers receive null
             // Candidate and Adapter with CanAutoMove false.
-            return new WindowMatch(null!, null!, 0, MatchClassification.Unknown, false);
+            return new WindowMatch(null!, null!, 0, MatchClassification.None, false);
         }
 
         var expectedDesktop = expectedDesktopId ?? snapshot.WindowsDesktopGuid;
@@ -229,7 +229,7 @@ public sealed class WindowMatcher
         {
             // When no candidate survives filtering, the result keeps the adapter but has a null
             // Candidate and cannot auto-move.
-            return new WindowMatch(null!, adapter, 0, MatchClassification.Unknown, false);
+            return new WindowMatch(null!, adapter, 0, MatchClassification.None, false);
         }
 
         var best = ranked[0];

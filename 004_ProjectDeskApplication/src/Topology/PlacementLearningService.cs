@@ -77,7 +77,7 @@ public sealed class PlacementLearningService
         CancellationToken cancellationToken = default)
     {
         ArgumentNullException.ThrowIfNull(snapshot);
-        if (origin is PlacementOrigin.RestoreVerified or PlacementOrigin.RestoreDeferred)
+        if (origin is PlacementOrigin.AutoRestore or PlacementOrigin.RestoreDeferred)
             return;
 
         var profile = await EnsureCurrentTopologyAsync(cancellationToken).ConfigureAwait(false);
@@ -121,7 +121,7 @@ public sealed class PlacementLearningService
         if (string.IsNullOrWhiteSpace(window.LogicalWindowKey))
             return;
 
-        if (origin is PlacementOrigin.RestoreVerified or PlacementOrigin.RestoreDeferred)
+        if (origin is PlacementOrigin.AutoRestore or PlacementOrigin.RestoreDeferred)
             return;
 
         var now = DateTimeOffset.UtcNow;

@@ -190,7 +190,7 @@ public sealed class WorkspaceCatalog
         // reach the live-desktop checks.
         if (space.IsDeleted)
         {
-            return (WorkspaceHealth.Critical, "Excluído", "Recuperável até a exclusão definitiva.", binding?.WindowsDesktopName);
+            return (WorkspaceHealth.Incompatible, "Excluído", "Recuperável até a exclusão definitiva.", binding?.WindowsDesktopName);
         }
 
         VirtualDesktopInfo? match = null;
@@ -213,7 +213,7 @@ public sealed class WorkspaceCatalog
         if (match is null)
         {
             return (
-                WorkspaceHealth.Critical,
+                WorkspaceHealth.Incompatible,
                 "Incompatível",
                 "Área virtual não encontrada no Windows. A restauração pode criar uma nova.",
                 binding?.WindowsDesktopName ?? space.Name);
@@ -238,7 +238,7 @@ public sealed class WorkspaceCatalog
                     ? "GUID da área mudou; o nome ainda casa."
                     : "Nome da área divergiu do binding salvo.";
 
-            return (WorkspaceHealth.Warning, "Parcial", detail, match.Name);
+            return (WorkspaceHealth.Partial, "Parcial", detail, match.Name);
         }
 
         return (WorkspaceHealth.Healthy, "Saudável", null, match.Name);

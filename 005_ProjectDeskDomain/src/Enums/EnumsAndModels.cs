@@ -3,7 +3,8 @@ namespace ProjectDesk.Domain.Enums;
 public enum UiTheme
 {
     Light,
-    Dark
+    Dark,
+    AnimatedVibrant
 }
 
 /// <summary>
@@ -30,7 +31,12 @@ public enum RestoreMode
 {
     Disabled,
     AskAfterLogin,
-    Automatic
+    Automatic,
+
+    /// <summary>User explicitly requested a full restore.</summary>
+    Full,
+
+    SafeAdaptive
 }
 
 /// <summary>
@@ -56,8 +62,8 @@ public enum LayoutIntentSource
 }
 
 /// <summary>
-/// The first four states are persisted lifecycle values, and the last four are runtime-only. If
-/// members are inserted before existing ones, the integers behind any stored values shift.
+/// The first four states are persisted lifecycle values, and the ones after them are runtime-only.
+/// If members are inserted before existing ones, the integers behind any stored values shift.
 /// </summary>
 public enum LayoutEntryState
 {
@@ -85,7 +91,16 @@ public enum LayoutEntryState
     ClosedConfirmed,
 
     /// <summary>Runtime-only: a targeted scan returned more than one exact candidate.</summary>
-    Ambiguous
+    Ambiguous,
+
+    Restoring,
+    Cancelling,
+    Failed,
+    LaunchQueued,
+    Launching,
+    Placing,
+    PlacementFailed,
+    LaunchFailed
 }
 
 /// <summary>
@@ -102,7 +117,10 @@ public enum SnapshotStatus
     Historical,
 
     /// <summary>Safety receipt taken before a restore begins.</summary>
-    PreRestore
+    PreRestore,
+
+    /// <summary>Capture in progress; not yet complete.</summary>
+    Creating
 }
 
 /// <summary>
@@ -123,7 +141,9 @@ public enum RestoreWindowState
     Failed,
     Skipped,
     RequiresUserAction,
-    Cancelled
+    Cancelled,
+    Moved,
+    Launched
 }
 
 /// <summary>
@@ -155,7 +175,10 @@ public enum PlacementOrigin
     AutoRestore,
 
     /// <summary>Monitors missing at restore time placed the window elsewhere.</summary>
-    Fallback
+    Fallback,
+
+    RestoreDeferred,
+    SafetyNetPassed
 }
 
 public enum CaptureRole

@@ -28,7 +28,10 @@ public enum PlanAlertKind
     MissingExecutable,
     NoLaunchRule,
     PossibleDuplicate,
-    ElevatedOrInaccessible
+    ElevatedOrInaccessible,
+    AdapterUnavailable,
+    LaunchFailed,
+    WeakMatch
 }
 
 public enum RestoreProgressStage
@@ -39,5 +42,6 @@ public enum RestoreProgressStage
     ActivatingLayout,
     Finishing,
     Cancelled,
-    Failed
+    Failed,
+    Completed
 }

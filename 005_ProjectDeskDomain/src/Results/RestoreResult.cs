@@ -134,6 +134,8 @@ public sealed class WindowRestoreResult
     public Guid WindowSnapshotId { get; init; }
     public string LogicalWindowKey { get; init; } = string.Empty;
     public string AdapterId { get; init; } = string.Empty;
+    public string ProjectName { get; init; } = string.Empty;
+    public string ProgramName { get; init; } = string.Empty;
     public RestoreWindowState Status { get; init; }
     public double? MatchScore { get; init; }
     public long? MatchedHwnd { get; init; }
