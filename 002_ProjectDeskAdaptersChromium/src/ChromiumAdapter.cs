@@ -23,7 +23,21 @@ public sealed class ChromiumAdapter : IApplicationAdapter
         _ = cancellationToken;
         // Without an extension report for this window, the descriptor carries only the adapter id,
         // with no content id or payload.
-        if (!BrowserWindowStateStore.TryGet(window.Hwnd, out var state) || state is null)
+        if ((!BrowserWindowStateStore.TryGet(window.Hwnd, out var state) || state is null) && window.Hwnd != 0)
+        {
+            // The extension knows no window handles: a report whose active tab titles this window
+            // is tied to its handle, when exactly one report fits.
+            var fits = BrowserWindowStateStore.Snapshot()
+                .Where(s => s.Hwnd == 0 && WindowTitleText.Score(s.Tabs.FirstOrDefault(t => t.Active)?.Title, window.Title) > 0)
+                .ToArray();
+            if (fits.Length == 1)
+            {
+                BrowserWindowStateStore.AssociateHwnd(fits[0].LogicalBrowserWindowId, window.Hwnd);
+                state = fits[0];
+            }
+        }
+
+        if (state is null)
         {
             return Task.FromResult<ContentDescriptor?>(new ContentDescriptor(
                 AdapterId,

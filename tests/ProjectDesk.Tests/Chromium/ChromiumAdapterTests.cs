@@ -60,6 +60,18 @@ public sealed class ChromiumAdapterTests
         Assert.Equal(TimeSpan.FromSeconds(90), plan.WaitTimeout);
     }
 
+    [Fact]
+    public async Task Capture_TiesAReportWithoutHandleToTheWindowItsActiveTabTitles()
+    {
+        BrowserWindowStateStore.Upsert(State("t", "Default") with { Tabs = [new BrowserTab("https://r/", "Relatório trimestral", Active: true)] });
+
+        var content = await _adapter.CaptureContentAsync(Window(0x401, "Relatório trimestral - Google Chrome", "chrome", ""));
+
+        Assert.Equal(LogicalWindowKey.ForChromium("chrome", "Default", "t"), content!.ContentKey);
+        Assert.True(BrowserWindowStateStore.TryGet(0x401, out var tied));
+        Assert.Equal("t", tied!.LogicalBrowserWindowId);
+    }
+
     [Theory]
     // A shared URL wins: Jaccard {a,b} vs {b,c} = 1/3 gives 0.2 + 0.8/3.
     [InlineData("https://b/,https://c/", "Default", "Outra", "chrome", 0.2 + 0.8 / 3)]
