@@ -10,6 +10,8 @@ public static class MonitorEnumerator
     public static IReadOnlyList<MonitorInfo> Enumerate()
     {
         var list = new List<MonitorInfo>();
+        // Off Windows there is no user32 to enumerate, and so no monitor.
+        if (!OperatingSystem.IsWindows()) return list;
 
         // The delegate stays in a local held until EnumDisplayMonitors returns, so it cannot be
         // collected mid-callback.

@@ -254,8 +254,8 @@ public sealed class WindowMonitorService : IDisposable
             var previousHash = _lastStateHash;
             var commitStablePlacement = Interlocked.Exchange(ref _stableCommitRequested, 0) == 1;
             var snapshot = await _capture.CaptureOnceAsync(
-                isDetected: true,
-                previousFingerprint: previousHash).ConfigureAwait(false);
+                isAutomatic: true,
+                skipPersistIfHashEquals: previousHash).ConfigureAwait(false);
             var hash = _capture.LastComputedHash ?? SessionStateHasher.Compute(snapshot);
             // An identical hash means nothing is new, so the state hash, the snapshot id, the
             // observed HWNDs and the prune counter are left unchanged.
@@ -313,7 +313,7 @@ public sealed class WindowMonitorService : IDisposable
 
             if (_adoption is not null && _lifecycle?.IsFrozen != true)
             {
-                await _adoption.TryAdoptAsync(snapshot: snapshot, storageChanged: !identical).ConfigureAwait(false);
+                await _adoption.TryAdoptAsync(observedSnapshot: snapshot, stateChanged: !identical).ConfigureAwait(false);
             }
 
             // Pruning runs only after 30 changed captures, to keep the delete pass infrequent.

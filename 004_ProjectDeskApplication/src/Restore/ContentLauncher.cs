@@ -3,7 +3,7 @@ using ProjectDesk.Domain.Enums;
 namespace ProjectDesk.Application.Restore;
 
 /// <summary>
-/// Defaults describe a direct, non-shell launch under the Safe execution policy.
+/// Defaults describe a direct, non-shell launch under the PlacementOnly execution policy.
 /// </summary>
 public sealed record ContentLaunchRequest(
     string FileName,

@@ -1,4 +1,5 @@
 using ProjectDesk.Domain.Entities;
+using ProjectDesk.Domain.Enums;
 using ProjectDesk.Domain.Restore;
 
 namespace ProjectDesk.Application.Restore;

@@ -38,7 +38,7 @@ public sealed class PolicyGuardedContentLauncher : IContentLauncher
     public Task<ContentLaunchResult> LaunchAsync(ContentLaunchRequest request, CancellationToken cancellationToken = default)
     {
         var policy = _policyOverride?.Invoke() ?? request.Policy;
-        // Every policy other than Enforce blocks the launch, returning a failed result instead of
+        // Every policy other than ExplicitRestore blocks the launch, returning a failed result instead of
         // throwing.
         if (policy != RestoreExecutionPolicy.ExplicitRestore)
         {

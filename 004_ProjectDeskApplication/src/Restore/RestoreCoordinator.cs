@@ -36,6 +36,8 @@ public sealed class RestoreCoordinator
     private ProjectDesk.Application.Capture.WindowMonitorService? _monitoring;
     private LayoutEnforcer? _layoutEnforcer;
     private Func<VirtualDesktopHealth>? _vdHealthProbe;
+    // Project space names of the last executed run, for the ProjectName of its results.
+    private IReadOnlyDictionary<Guid, string> _spaceNames = new Dictionary<Guid, string>();
 
     public RestoreCoordinator(
         ISnapshotRepository snapshots,
@@ -121,7 +123,7 @@ public sealed class RestoreCoordinator
         foreach (var saved in windows)
         {
             cancellationToken.ThrowIfCancellationRequested();
-            if (LayoutEnforcerRules.BlankInstanceLaunchFor(saved) is not { } launch)
+            if (LayoutEnforcerRules.BlankInstanceLaunchFor(saved, windowAlreadyOpen: false) is not { } launch)
             {
                 continue;
             }
@@ -143,10 +145,9 @@ public sealed class RestoreCoordinator
                 application,
                 arguments,
                 WorkingDirectory: null,
-                AllowDirectExecutableFallback: true,
-                ActionKind: "blank-instance",
-                WindowKey: saved.LogicalWindowKey,
-                ExecutionPolicy: policy);
+                Reason: "blank-instance",
+                LogicalWindowKey: saved.LogicalWindowKey,
+                Policy: policy);
             var result = await _launcher.LaunchAsync(launchRequest, cancellationToken).ConfigureAwait(true);
             if (!result.Success)
             {
@@ -216,10 +217,9 @@ public sealed class RestoreCoordinator
                 plan.Executable,
                 plan.Arguments,
                 plan.WorkingDirectory,
-                AllowDirectExecutableFallback: true,
-                ActionKind: "explorer-folder",
-                WindowKey: saved.LogicalWindowKey,
-                ExecutionPolicy: policy);
+                Reason: "explorer-folder",
+                LogicalWindowKey: saved.LogicalWindowKey,
+                Policy: policy);
             var result = await _launcher.LaunchAsync(launch, cancellationToken).ConfigureAwait(true);
             if (!result.Success)
             {
@@ -414,7 +414,7 @@ public sealed class RestoreCoordinator
             // Global windows reconcile with a null scope. Others are limited to their own project
             // space, and missing desktops are created.
             var scope = saved.IsGlobal ? null : new HashSet<Guid> { saved.ProjectSpaceId };
-            var desktopMap = await _reconciler.ReconcileAsync(cancellationToken, scope, createMissing: true).ConfigureAwait(true);
+            var desktopMap = await _reconciler.ReconcileAsync(cancellationToken, scope, allowCreate: true).ConfigureAwait(true);
             var liveDesktops = (await _desktops.GetDesktopsAsync(cancellationToken).ConfigureAwait(true))
                 .ToDictionary(d => d.Id);
 
@@ -539,8 +539,10 @@ public sealed class RestoreCoordinator
             // ones. The scope covers project spaces of enabled non-global items.
             var desktopMap = await _reconciler.ReconcileAsync(
                 cancellationToken,
-                scopeProjectSpaceIds: desktopScope,
-                createMissing: !safeMode).ConfigureAwait(true);
+                requiredSpaceIds: desktopScope,
+                allowCreate: !safeMode).ConfigureAwait(true);
+            _spaceNames = (await _reconciler.PreviewAsync(cancellationToken, desktopScope).ConfigureAwait(true))
+                .Spaces.ToDictionary(space => space.ProjectSpaceId, space => space.Name);
 
             var liveDesktops = new Dictionary<Guid, VirtualDesktopInfo>();
             // If listing the live desktops fails, the run switches to safe mode for the rest of
@@ -945,10 +947,9 @@ public sealed class RestoreCoordinator
                         plan.Executable ?? string.Empty,
                         plan.Arguments,
                         plan.WorkingDirectory,
-                        AllowDirectExecutableFallback: true,
-                        ActionKind: "explicit-restore",
-                        WindowKey: saved.LogicalWindowKey,
-                        ExecutionPolicy: RestoreExecutionPolicy.ExplicitRestore);
+                        Reason: "explicit-restore",
+                        LogicalWindowKey: saved.LogicalWindowKey,
+                        Policy: RestoreExecutionPolicy.ExplicitRestore);
 
                     var launchResult = await _launcher
                         .LaunchAsync(launchRequest, cancellationToken)
@@ -991,6 +992,8 @@ public sealed class RestoreCoordinator
                         return Result(saved, RestoreWindowState.Partial, match,
                             "Aplicativo iniciado, mas a janela não foi localizada.");
                     }
+
+                    launched = true;
                 }
             }
         }
@@ -1056,7 +1059,7 @@ public sealed class RestoreCoordinator
         }
     }
 
-    private static Guid? ResolveTargetDesktop(
+    internal static Guid? ResolveTargetDesktop(
         WindowSnapshot saved,
         IReadOnlyDictionary<Guid, Guid> projectToDesktop,
         IReadOnlyDictionary<Guid, VirtualDesktopInfo> liveDesktops)
@@ -1238,12 +1241,14 @@ public sealed class RestoreCoordinator
             _ => 5
         };
 
-    private static WindowRestoreResult Result(WindowSnapshot saved, RestoreWindowState state, WindowMatch match, string? message, nint? hwnd = null) =>
+    private WindowRestoreResult Result(WindowSnapshot saved, RestoreWindowState state, WindowMatch match, string? message, nint? hwnd = null) =>
         new()
         {
             WindowSnapshotId = saved.Id,
             LogicalWindowKey = saved.LogicalWindowKey,
             AdapterId = saved.AdapterId,
+            ProjectName = _spaceNames.GetValueOrDefault(saved.ProjectSpaceId) ?? string.Empty,
+            ProgramName = saved.ProcessName ?? string.Empty,
             Status = state,
             MatchScore = match.Score,
             MatchedHwnd = hwnd is null ? null : unchecked((long)hwnd.Value),

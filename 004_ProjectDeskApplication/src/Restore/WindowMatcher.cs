@@ -189,7 +189,7 @@ public sealed class WindowMatcher
     /// title only when the snapshot has neither process nor executable.
     /// </summary>
     public static bool IsSameApplication(WindowSnapshot snapshot, AdapterWindowInfo candidate) =>
-        ApplicationIdentity.Same(
+        ProjectDesk.Domain.Matching.ApplicationIdentity.Same(
             snapshot.ProcessName,
             snapshot.ExecutablePath,
             candidate.ProcessName,

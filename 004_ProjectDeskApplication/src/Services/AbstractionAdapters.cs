@@ -1,5 +1,4 @@
 using ProjectDesk.Adapters.Abstractions;
-using ProjectDesk.Domain.Queries;
 using ProjectDesk.Infrastructure.Sqlite;
 using ProjectDesk.Win32;
 

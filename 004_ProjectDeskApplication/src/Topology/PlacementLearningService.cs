@@ -1,6 +1,5 @@
 using ProjectDesk.Application.Restore;
 using ProjectDesk.Domain.Entities;
-using ProjectDesk.Domain.Entities.ResolutionMemory;
 using ProjectDesk.Domain.Enums;
 using ProjectDesk.Domain.Topology;
 using ProjectDesk.Infrastructure.Display;
