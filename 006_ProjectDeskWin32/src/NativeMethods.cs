@@ -40,6 +40,7 @@ public static partial class NativeMethods
     public const uint SWP_SHOWWINDOW = 0x0040;
 
     public const int WM_HOTKEY = 0x0312;
+    public const uint WM_CLOSE = 0x0010;
     public const uint MOD_NOREPEAT = 0x4000;
     public const uint PM_REMOVE = 0x0001;
     public const uint PROCESS_QUERY_LIMITED_INFORMATION = 0x1000;
@@ -273,6 +274,10 @@ public static partial class NativeMethods
     [DllImport("user32.dll", ExactSpelling = true)]
     [return: MarshalAs(UnmanagedType.Bool)]
     public static extern bool SetForegroundWindow(nint hWnd);
+
+    [DllImport("user32.dll", EntryPoint = "PostMessageW", ExactSpelling = true)]
+    [return: MarshalAs(UnmanagedType.Bool)]
+    public static extern bool PostMessage(nint hWnd, uint msg, nint wParam, nint lParam);
 
     [DllImport("user32.dll", ExactSpelling = true)]
     public static extern uint GetWindowThreadProcessId(nint hWnd, out uint lpdwProcessId);

@@ -263,7 +263,7 @@ public partial class App : WpfApp
                 _services.Monitoring.Start();
             }
 
-            await _mainWindow.ApplyAutoApplyStateAsync(settings.AutoApplyPending, autoStartPending: true)
+            await _mainWindow.ApplyAutoApplyStateAsync(settings.AutoApplyPending, startupReconciliation: true)
                 .ConfigureAwait(true);
 
             try

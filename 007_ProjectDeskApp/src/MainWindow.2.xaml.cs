@@ -15,7 +15,6 @@ using ProjectDesk.App.Theme;
 using ProjectDesk.Application.Restore;
 using ProjectDesk.Domain.Entities;
 using ProjectDesk.Domain.Enums;
-using ProjectDesk.Domain.ValueObjects;
 using ProjectDesk.Infrastructure.Startup;
 
 namespace ProjectDesk.App;
@@ -439,7 +438,7 @@ public partial class MainWindow : Window
         _services.LayoutEnforcer.Stop();
     }
 
-    private async Task RefreshAsync(bool includeDiagnostics = false)
+    private async Task RefreshAsync(bool fullReconcile = false)
     {
         var settings = await AppSettings.LoadAsync();
         MonitoringCheck.IsChecked = settings.MonitoringEnabled;
@@ -533,7 +532,7 @@ public partial class MainWindow : Window
 
         // Full per-area classification runs only on request. Otherwise both summaries show just
         // the window count and the empty-state hints are hidden.
-        if (includeDiagnostics)
+        if (fullReconcile)
         {
             await RefreshDiagnosticsInternalAsync(windows).ConfigureAwait(true);
         }

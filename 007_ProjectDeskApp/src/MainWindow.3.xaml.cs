@@ -288,6 +288,4 @@ public partial class MainWindow : Window
 
         return Truncate(normalized, 16);
     }
-
-    private sealed partial record PendingWindowLine(Guid EntryId, string Label, string ArmedLabel);
 }

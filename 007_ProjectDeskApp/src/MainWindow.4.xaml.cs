@@ -8,20 +8,9 @@ using System.Windows.Threading;
 using ProjectDesk.Adapters.Chromium;
 using ProjectDesk.Adapters.FileExplorer;
 using ProjectDesk.Application.Capture;
-using ProjectDesk.Application.Common;
-using ProjectDesk.Application.Health;
-using ProjectDesk.Application.Layouts;
-using ProjectDesk.Application.Portability;
 using ProjectDesk.Application.Restore;
-using ProjectDesk.Application.Tray;
-using ProjectDesk.Application.Triggers;
 using ProjectDesk.Application.Workspaces;
-using ProjectDesk.Domain.WindowManagement;
-using ProjectDesk.Domain.Common;
 using ProjectDesk.Domain.Enums;
-using ProjectDesk.Domain.Layouts;
-using ProjectDesk.Domain.Portability;
-using ProjectDesk.Domain.Spaces;
 using ProjectDesk.Domain.Results;
 using ProjectDesk.Domain.Workspaces;
 using ProjectDesk.Win32;
@@ -141,8 +130,8 @@ public partial class MainWindow : Window
     private sealed record DiagnosticSpaceGroup(
         string SpaceName,
         IReadOnlyList<DiagnosticWindowLine> Windows,
-        string Note,
-        Guid? DesktopId)
+        string Note = "",
+        Guid? DesktopId = null)
     {
         public string Header => $"{SpaceName}  ({Windows.Count})";
 

@@ -6,10 +6,8 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Threading;
 using ProjectDesk.Application.Composition;
-using ProjectDesk.Application.Snapshots;
 using ProjectDesk.Domain.Enums;
 using ProjectDesk.Domain.Results;
-using ProjectDesk.Domain.Workspace;
 using ProjectDesk.App.Hotkeys;
 using WpfApp=System.Windows.Application;
 
@@ -195,10 +193,11 @@ public partial class MainWindow:Window
             }
 
             list.Add(new RestoreWindowLine(
-                projectName:$"{w.ProjectName} — {w.ProgramName}",
-                statusText:FormatRestoreStatus(w,category),
-                adapterText:FormatRestoreAdapter(w.AdapterId),
-                message:FormatRestoreMessage(w,category)));
+                Key:$"{w.ProjectName} — {w.ProgramName}",
+                Status:FormatRestoreStatus(w,category),
+                Adapter:FormatRestoreAdapter(w.AdapterId),
+                Score:w.MatchScore?.ToString("0.00")??string.Empty,
+                Message:FormatRestoreMessage(w,category)));
         }
 
         // Groups follow the enum's declaration order, not the order results arrived in, and
@@ -209,7 +208,7 @@ public partial class MainWindow:Window
             .Select(category =>
             {
                 var (title,description)=RestoreCategoryMeta(category);
-                return new RestoreStatusGroup(title,description,buckets[category]);
+                return new RestoreStatusGroup(title,buckets[category],description,true);
             })
             .ToList();
     }

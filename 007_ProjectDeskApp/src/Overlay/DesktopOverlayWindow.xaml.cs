@@ -69,14 +69,14 @@ public partial class DesktopOverlayWindow : Window
 
     public bool IsEditing => _editing;
 
-    public void ApplyAppearance(AppSettings settings, bool applyPosition = true)
+    public void ApplyAppearance(AppSettings settings, bool moveToSavedPosition = true)
     {
         // Font size is clamped to 10–72, so a stored 200 renders at 72 and a stored 0 at 10.
         DesktopLabel.FontSize = Math.Clamp(settings.OverlayFontSize, 10, 72);
         DesktopLabel.Foreground = ParseBrush(settings.OverlayForeground, Brushes.White);
         LabelBox.Background = ParseBrush(settings.OverlayBackground, Brushes.Transparent);
 
-        if (!applyPosition)
+        if (!moveToSavedPosition)
         {
             return;
         }
@@ -577,6 +577,9 @@ public partial class DesktopOverlayWindow : Window
 /// </summary>
 internal static class HotkeyParser
 {
+    /// <summary>MOD_NOREPEAT: a held shortcut sends one WM_HOTKEY instead of repeats.</summary>
+    public const uint NoRepeat = NativeMethods.MOD_NOREPEAT;
+
     public static bool TryParse(string? text, out uint modifiers, out uint virtualKey)
     {
         modifiers = 0;
