@@ -186,7 +186,7 @@ public sealed class WorkspaceCatalog
         IReadOnlyList<VirtualDesktopInfo> liveDesktops,
         int windowCount)
     {
-        // Deleted workspaces are reported as Critical before any desktop lookup, so they never
+        // Deleted workspaces are reported as Incompatible before any desktop lookup, so they never
         // reach the live-desktop checks.
         if (space.IsDeleted)
         {
@@ -227,7 +227,7 @@ public sealed class WorkspaceCatalog
         var nameMatches = !string.IsNullOrWhiteSpace(binding?.WindowsDesktopName)
             && !string.Equals(binding!.WindowsDesktopName, match.Name, StringComparison.OrdinalIgnoreCase);
 
-        // Any drift, or a workspace with no windows in the snapshot, downgrades to Warning; the
+        // Any drift, or a workspace with no windows in the snapshot, downgrades to Partial; the
         // no-windows text takes priority over the GUID text, which takes priority over the name
         // text.
         if (guidChanged || nameMatches || windowCount == 0)

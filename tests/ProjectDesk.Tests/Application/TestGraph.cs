@@ -1,6 +1,7 @@
 using ProjectDesk.Adapters.Abstractions;
 using ProjectDesk.Adapters.Generic;
 using ProjectDesk.Application.Capture;
+using ProjectDesk.Application.Lifecycle;
 using ProjectDesk.Application.Privacy;
 using ProjectDesk.Application.Restore;
 using ProjectDesk.Application.Topology;
@@ -33,13 +34,18 @@ internal sealed class TestGraph
         IApplicationAdapter[] adapters = [new GenericAdapter()];
         var monitors = new MonitorMapper();
         Capture = new CaptureCoordinator(Windows, Desktops, Snapshots, ProjectSpaces, monitors, adapters);
-        var matcher = new WindowMatcher(adapters, Desktops);
-        var reconciler = new DesktopReconciler(Desktops, ProjectSpaces);
-        var planner = new RestorePlanner(Windows, Desktops, reconciler, matcher, monitors, adapters);
+        _matcher = new WindowMatcher(adapters, Desktops);
+        _reconciler = new DesktopReconciler(Desktops, ProjectSpaces);
+        var planner = new RestorePlanner(Windows, Desktops, _reconciler, _matcher, monitors, adapters);
         Restore = new RestoreCoordinator(
-            Snapshots, new RestoreRunRepository(Connections), Windows, Desktops, reconciler, matcher, monitors, adapters,
-            planner, new PolicyGuardedContentLauncher(Launcher), Layouts, Geometry, new SelfMoveGuard(TimeSpan.FromSeconds(12)));
+            Snapshots, new RestoreRunRepository(Connections), Windows, Desktops, _reconciler, _matcher, monitors, adapters,
+            planner, new PolicyGuardedContentLauncher(Launcher), Layouts, Geometry, Guard);
+        Learning = new PlacementLearningService(new TopologyProfileRepository(Connections), new WindowRoutingMemoryRepository(Connections),
+            PlacementVariants, PlacementMemory, Topology, Guard, monitors);
     }
+
+    private readonly WindowMatcher _matcher;
+    private readonly DesktopReconciler _reconciler;
 
     public FakeWindowService Windows { get; } = new();
     public FakeVirtualDesktopService Desktops { get; } = new();
@@ -58,6 +64,17 @@ internal sealed class TestGraph
     public LocalDataMaintenance LocalData { get; }
     public TopologySession Topology { get; } = new();
     public PlacementGeometryResolver Geometry { get; }
+    public SelfMoveGuard Guard { get; } = new(TimeSpan.FromSeconds(12));
+    public PlacementLearningService Learning { get; }
+
+    /// <summary>The layout enforcer over this graph, closing the cycle with Restore as AppServices.CreateDefault does.</summary>
+    public LayoutEnforcer CreateEnforcer(ISessionLifecycle? lifecycle = null)
+    {
+        var enforcer = new LayoutEnforcer(Layouts, Snapshots, ProjectSpaces, Windows, Desktops, _reconciler, _matcher, Restore,
+            placementMemory: PlacementMemory, sessionLifecycle: lifecycle, geometryResolver: Geometry, selfMoveGuard: Guard);
+        Restore.SetLayoutEnforcer(enforcer);
+        return enforcer;
+    }
 
     public SnapshotHistoryPolicy History(int recentCount, int retentionDays) =>
         new(Snapshots, Connections, Layouts, recentCount, retentionDays, PlacementMemory, PlacementVariants);
