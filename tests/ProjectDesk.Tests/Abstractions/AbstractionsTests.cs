@@ -5,10 +5,10 @@ namespace ProjectDesk.Tests.Abstractions;
 public class AbstractionsTests
 {
     [Theory]
-    [InlineData("/work/app/", "/work/app", true)]
-    [InlineData("/work/a/../app", "/WORK/APP", true)]
+    [InlineData("/srv/app/", "/srv/app", true)]
+    [InlineData("/srv/a/../app", "/SRV/APP", true)]
     [InlineData("  ", "  ", false)]
-    [InlineData("/work/a", "/work/b", false)]
+    [InlineData("/srv/a", "/srv/b", false)]
     public void Paths_compare_normalized_and_ignoring_case(string first, string second, bool same)
     {
         Assert.Equal(same, PathNormalization.SamePath(first, second));
