@@ -130,6 +130,29 @@ public static class ProcessLaunch
         return true;
     }
 
+    /// <summary>
+    /// Starts a launch plan's executable; the reason of a refused command or a failed start is the
+    /// result's message, with <paramref name="failureMessage" /> when the system gives none.
+    /// </summary>
+    public static AdapterLaunchResult Start(LaunchPlan plan, string failureMessage)
+    {
+        if (!TryCreateStartInfo(plan.Executable, plan.Arguments, plan.WorkingDirectory, out var startInfo, out var error))
+            return new AdapterLaunchResult(false, error);
+
+        try
+        {
+            // Disposing releases only the handle; the started program keeps running.
+            using var process = Process.Start(startInfo!);
+            return process is null
+                ? new AdapterLaunchResult(false, failureMessage)
+                : new AdapterLaunchResult(true, ProcessId: process.Id);
+        }
+        catch (Exception ex)
+        {
+            return new AdapterLaunchResult(false, ex.Message);
+        }
+    }
+
     private static bool ShouldUseShellExecute(string executable)
     {
         // Only an existing ".exe" file runs directly; anything else, including a bare name found

@@ -1,4 +1,3 @@
-using System.Diagnostics;
 using System.Text.Json;
 using ProjectDesk.Adapters.Abstractions;
 using ProjectDesk.Domain.Entities;
@@ -42,25 +41,7 @@ public sealed class GenericAdapter : IApplicationAdapter
     }
 
     public Task<AdapterLaunchResult> LaunchAsync(LaunchPlan plan, CancellationToken cancellationToken = default)
-    {
-        if (!ProcessLaunch.TryCreateStartInfo(plan.Executable, plan.Arguments, plan.WorkingDirectory, out var startInfo, out var error))
-        {
-            return Task.FromResult(new AdapterLaunchResult(false, error));
-        }
-
-        try
-        {
-            // Disposing releases only the handle; the started program keeps running.
-            using var process = Process.Start(startInfo!);
-            return Task.FromResult(process is null
-                ? new AdapterLaunchResult(false, "Falha ao iniciar o aplicativo.")
-                : new AdapterLaunchResult(true, ProcessId: process.Id));
-        }
-        catch (Exception ex)
-        {
-            return Task.FromResult(new AdapterLaunchResult(false, ex.Message));
-        }
-    }
+        => Task.FromResult(ProcessLaunch.Start(plan, "Falha ao iniciar o aplicativo."));
 
     /// <summary>
     /// 0 for another application; otherwise 0.5 for the application alone plus half the title

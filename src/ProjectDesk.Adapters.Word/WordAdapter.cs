@@ -1,5 +1,4 @@
 using System.Collections;
-using System.Diagnostics;
 using System.Reflection;
 using System.Runtime.InteropServices;
 using System.Text.Json;
@@ -58,25 +57,7 @@ public sealed class WordAdapter : IApplicationAdapter
     }
 
     public Task<AdapterLaunchResult> LaunchAsync(LaunchPlan plan, CancellationToken cancellationToken = default)
-    {
-        if (!ProcessLaunch.TryCreateStartInfo(plan.Executable, plan.Arguments, plan.WorkingDirectory, out var startInfo, out var error))
-        {
-            return Task.FromResult(new AdapterLaunchResult(false, error));
-        }
-
-        try
-        {
-            // Disposing releases only the handle; Word keeps running.
-            using var process = Process.Start(startInfo!);
-            return Task.FromResult(process is null
-                ? new AdapterLaunchResult(false, "Falha ao iniciar o Word.")
-                : new AdapterLaunchResult(true, ProcessId: process.Id));
-        }
-        catch (Exception ex)
-        {
-            return Task.FromResult(new AdapterLaunchResult(false, ex.Message));
-        }
-    }
+        => Task.FromResult(ProcessLaunch.Start(plan, "Falha ao iniciar o Word."));
 
     public double ScoreCandidate(WindowSnapshot snapshot, AdapterWindowInfo candidate, ContentDescriptor? candidateContent = null)
     {
