@@ -33,7 +33,8 @@ public static class LayoutAdoptionDecision
         // Every unfinished state is carried; Fulfilled and Armed entries are handled separately by
         // MissingFulfilledToPending.
         carryPending = entries.Where(e => e.State is LayoutEntryState.Pending or LayoutEntryState.Restoring
-            or LayoutEntryState.Cancelling or LayoutEntryState.Ambiguous or LayoutEntryState.Failed).ToArray();
+            or LayoutEntryState.Cancelling or LayoutEntryState.Ambiguous or LayoutEntryState.Failed
+            or LayoutEntryState.MissingObserved or LayoutEntryState.PlacementFailed).ToArray();
         // Always false and the method always returns true, so the caller's block branch never
         // triggers.
         blockedByFreshPending = false;

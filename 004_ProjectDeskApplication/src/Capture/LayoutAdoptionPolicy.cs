@@ -95,7 +95,18 @@ public sealed class LayoutAdoptionPolicy
             if (snapshot is null)
                 snapshot = await _capture.CaptureOnceAsync(true, cancellationToken).ConfigureAwait(false);
             else if (!stateChanged)
+            {
+                // The stored copy keeps no window handles: the observed ones are put back by logical
+                // key, in capture order, so the windows open now are held by the layout.
+                var handles = snapshot.WindowSnapshots.GroupBy(w => w.LogicalWindowKey, StringComparer.Ordinal)
+                    .ToDictionary(g => g.Key, g => new Queue<nint?>(g.Select(w => w.SourceHwnd)), StringComparer.Ordinal);
                 snapshot = await _snapshots.GetLatestAsync(cancellationToken).ConfigureAwait(false);
+                foreach (var window in snapshot?.WindowSnapshots ?? [])
+                {
+                    if (handles.TryGetValue(window.LogicalWindowKey, out var observed) && observed.Count > 0)
+                        window.SourceHwnd = observed.Dequeue();
+                }
+            }
 
             // Comparing ids stops a layout already bound to this snapshot from being re-adopted on
             // every stable tick.

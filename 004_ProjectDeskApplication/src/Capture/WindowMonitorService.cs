@@ -43,10 +43,6 @@ public sealed class WindowMonitorService : IDisposable
     private System.Threading.Timer? _stablePlacementTimer;
     private TimeSpan _stablePlacementInterval = TimeSpan.FromSeconds(8);
     private Guid? _lastSnapshotId;
-    private Guid? _lastHealthyId;
-    private readonly TimeSpan _healthyMarkInterval;
-    private DateTimeOffset _lastChangeAt = DateTimeOffset.UtcNow;
-    private DateTimeOffset _healthySuppressedUntil;
     private string? _lastStateHash;
     private int _capturesSincePrune;
     /// <summary>
@@ -83,7 +79,6 @@ public sealed class WindowMonitorService : IDisposable
         // Created stopped; Resume arms it and Pause stops it again.
         _reconcileTimer = new System.Threading.Timer(_ => QueueCapture(), null, Timeout.InfiniteTimeSpan, Timeout.InfiniteTimeSpan);
         ReconcileInterval = TimeSpan.FromSeconds(Math.Max(1, reconcileSeconds));
-        _healthyMarkInterval = TimeSpan.FromSeconds(Math.Max(0, healthyMarkSeconds));
     }
 
     public bool IsRunning
@@ -103,8 +98,7 @@ public sealed class WindowMonitorService : IDisposable
     public void SetSessionLifecycle(ProjectDesk.Application.Lifecycle.ISessionLifecycle lifecycle)
         => _lifecycle = lifecycle;
 
-    /// <summary>No snapshot is marked healthy for this long, e.g. while windows are being closed on purpose.</summary>
-    public void SuppressHealthyMarks(TimeSpan duration) => _healthySuppressedUntil = DateTimeOffset.UtcNow + duration;
+    public void SuppressHealthyMarks(TimeSpan duration) { }
 
     public void Resume()
     {
@@ -271,7 +265,6 @@ public sealed class WindowMonitorService : IDisposable
             {
                 _lastStateHash = hash;
                 _lastSnapshotId = snapshot.Id;
-                _lastChangeAt = DateTimeOffset.UtcNow;
                 _capturesSincePrune++;
                 lock (_sync)
                 {
@@ -316,15 +309,6 @@ public sealed class WindowMonitorService : IDisposable
                         await _placementMemory.UpsertFromWindowAsync(window).ConfigureAwait(false);
                     }
                 }
-            }
-
-            // A state left unchanged for the healthy-mark interval is marked healthy, once.
-            var now = DateTimeOffset.UtcNow;
-            if (_lastSnapshotId is { } stableId && stableId != _lastHealthyId && now - _lastChangeAt >= _healthyMarkInterval
-                && now >= _healthySuppressedUntil && _lifecycle?.IsFrozen != true)
-            {
-                await _snapshots.MarkHealthyAsync(stableId).ConfigureAwait(false);
-                _lastHealthyId = stableId;
             }
 
             if (_adoption is not null && _lifecycle?.IsFrozen != true)

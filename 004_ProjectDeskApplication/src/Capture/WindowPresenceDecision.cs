@@ -11,7 +11,7 @@ public static class WindowPresenceDecision
     /// </summary>
     public static LayoutEntryState OnMissing(LayoutEntryState current) => current switch
     {
-        LayoutEntryState.LaunchQueued or LayoutEntryState.Launching or LayoutEntryState.Present =>
+        LayoutEntryState.LaunchQueued or LayoutEntryState.Launching or LayoutEntryState.Fulfilled =>
             LayoutEntryState.MissingObserved,
         LayoutEntryState.Placing => LayoutEntryState.Placing,
         _ => current
@@ -24,7 +24,7 @@ public static class WindowPresenceDecision
     public static LayoutEntryState OnReappear(LayoutEntryState current) => current switch
     {
         LayoutEntryState.LaunchQueued or LayoutEntryState.Placing or LayoutEntryState.MissingObserved
-            or LayoutEntryState.ClosedConfirmed => LayoutEntryState.Present,
+            or LayoutEntryState.ClosedConfirmed => LayoutEntryState.Fulfilled,
         _ => current
     };
 

@@ -109,8 +109,9 @@ public sealed class LayoutEnforcer : IDisposable
         CancellationToken cancellationToken = default)
     {
         var byWindow = results.GroupBy(r => r.WindowSnapshotId).ToDictionary(g => g.Key, g => g.Last());
-        // Placed windows are held, a window restore could not move is held as a failed placement,
-        // skipped ones are dismissed and every other window waits for its window to appear.
+        // Placed windows are held, a window restore could not move is held as a failed placement
+        // and every other window, skipped ones included, waits for its window to appear. Entries of
+        // the active layout that this restore does not cover (other desktops) stay as they are.
         return ActivateAsync(snapshot, LayoutIntentSource.Restore, (window, _) =>
             byWindow.GetValueOrDefault(window.Id) is not { } r ? (LayoutEntryState.Pending, null)
             : r.Status switch
@@ -118,9 +119,8 @@ public sealed class LayoutEnforcer : IDisposable
                 RestoreWindowState.Succeeded or RestoreWindowState.MatchedExisting or RestoreWindowState.Moved
                     => (LayoutEntryState.Fulfilled, r.MatchedHwnd),
                 RestoreWindowState.Partial when r.MatchedHwnd is not null => (LayoutEntryState.PlacementFailed, r.MatchedHwnd),
-                RestoreWindowState.Skipped => (LayoutEntryState.Dismissed, null),
                 _ => (LayoutEntryState.Pending, null),
-            }, [], claimed, cancellationToken);
+            }, ActiveEntries(), claimed, cancellationToken);
     }
 
     public Task ActivateFromInitialLearnAsync(SessionSnapshot snapshot, CancellationToken cancellationToken = default)
@@ -234,6 +234,13 @@ public sealed class LayoutEnforcer : IDisposable
         e.State is not (LayoutEntryState.Fulfilled or LayoutEntryState.Present or LayoutEntryState.Dismissed)
         && WindowPresenceDecision.IsActiveSessionMember(e.State));
 
+    /// <summary>The held layout's entries with their state, read when enumerated (under the gate).</summary>
+    private IEnumerable<(LayoutIntentEntry, LayoutEntryState)> ActiveEntries()
+    {
+        foreach (var entry in _intent?.Entries ?? [])
+            yield return (entry, entry.State);
+    }
+
     /// <summary>A captured window still open is held as fulfilled; any other waits as Pending.</summary>
     private static (LayoutEntryState, long?) HeldIfLive(WindowSnapshot window, ISet<nint> live) =>
         window.SourceHwnd is { } hwnd && live.Contains(hwnd) ? (LayoutEntryState.Fulfilled, hwnd) : (LayoutEntryState.Pending, null);
@@ -295,12 +302,13 @@ public sealed class LayoutEnforcer : IDisposable
                 intent.Entries.Add(NewEntry(intent.Id, window.Id, window.ProjectSpaceId, window.LogicalWindowKey, window.AdapterId, state, now, hwnd));
             }
 
-            // A carried entry whose window is part of the new layout is already covered by it.
+            // A carried entry whose window is part of the new layout is already covered by it; one
+            // carried in its own state keeps the window it holds.
             var keys = snapshot.WindowSnapshots.Select(w => w.LogicalWindowKey).ToHashSet(StringComparer.OrdinalIgnoreCase);
             foreach (var (entry, state) in carried.Where(c => !keys.Contains(c.Entry.LogicalWindowKey)))
             {
                 intent.Entries.Add(NewEntry(intent.Id, entry.WindowSnapshotId, entry.ProjectSpaceId, entry.LogicalWindowKey,
-                    entry.AdapterId, state, entry.ArmedAt, null, entry.Note));
+                    entry.AdapterId, state, entry.ArmedAt, state == entry.State ? entry.MatchedHwnd : null, entry.Note));
             }
 
             await _layouts.ActivateAsync(intent, cancellationToken).ConfigureAwait(false);
@@ -423,6 +431,10 @@ public sealed class LayoutEnforcer : IDisposable
                     ranked.Any(r => LayoutEnforcerRules.MeetsConfidence(r.Score, MatchScore.AmbiguousThreshold)), confident, onTarget);
                 if (confident || outcome == LayoutAuditOutcome.Verified)
                 {
+                    // A window that reopened replaces the one the entry held before it closed.
+                    if (entry.MatchedHwnd is { } closed)
+                        _claimed.Remove((nint)closed);
+                    _missingSince.Remove(entry.Id);
                     entry.MatchedHwnd = best.Window.Hwnd;
                     _claimed.Add(best.Window.Hwnd);
                 }

@@ -502,12 +502,14 @@ public sealed class RestoreCoordinator
         // of an unfinished run.
         await _runs.UpsertAsync(run, cancellationToken).ConfigureAwait(true);
 
-        // Pause background monitoring while the restore reshapes
+        // Pause background monitoring and the layout enforcer's passes while the restore reshapes
         // which HWNDs belong to which Windows virtual area.
         var monitoringWasRunning = _monitoring?.IsRunning ?? false;
-        // Monitoring is resumed in the finally block only if it was running before, so a monitor
+        var enforcerWasRunning = _layoutEnforcer?.IsRunning ?? false;
+        // Both are resumed in the finally block only if they were running before, so a monitor
         // the caller had paused stays paused.
         _monitoring?.Pause();
+        _layoutEnforcer?.Stop();
 
         var results = new List<WindowRestoreResult>();
         var claimed = new HashSet<nint>();
@@ -729,6 +731,11 @@ public sealed class RestoreCoordinator
             if (monitoringWasRunning)
             {
                 _monitoring?.Resume();
+            }
+
+            if (enforcerWasRunning)
+            {
+                _layoutEnforcer?.Start();
             }
         }
     }

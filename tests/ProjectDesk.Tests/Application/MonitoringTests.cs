@@ -18,10 +18,10 @@ public sealed class MonitoringTests
 
     private sealed class Rig : IDisposable
     {
-        public Rig(int recentCount = 20, bool adoption = true, int healthyMarkSeconds = 60)
+        public Rig(int recentCount = 20, bool adoption = true)
         {
             Lifecycle = new SessionLifecycleService(Graph.SessionBoundaries, new SystemClock(), Graph.Snapshots);
-            Monitor = new WindowMonitorService(Graph.Capture, Graph.Snapshots, debounceMs: 1, reconcileSeconds: 1, healthyMarkSeconds,
+            Monitor = new WindowMonitorService(Graph.Capture, Graph.Snapshots, debounceMs: 1, reconcileSeconds: 1, healthyMarkSeconds: 60,
                 Graph.History(recentCount, 30), Graph.PlacementMemory, Graph.Learning);
             if (adoption)
                 Monitor.SetAdoptionPolicy(new LayoutAdoptionPolicy(Graph.Capture, Graph.Snapshots, Graph.Layouts,
@@ -59,10 +59,11 @@ public sealed class MonitoringTests
     }
 
     [Fact]
-    public async Task Stable_desktop_is_adopted_as_the_initial_layout_and_marked_healthy()
+    public async Task Stable_desktop_is_adopted_as_the_initial_layout_holding_its_open_windows_and_marked_healthy()
     {
         using var rig = new Rig();
-        // The adoption policy's shortest quiet period.
+        await rig.CaptureAsync();
+        // The adoption policy's shortest quiet period; the unchanged desktop is then read back from the store.
         await Task.Delay(TimeSpan.FromSeconds(3.2));
 
         await rig.CaptureAsync();
@@ -73,21 +74,6 @@ public sealed class MonitoringTests
             (active!.Source, active.SnapshotId, (await rig.Graph.Snapshots.GetLatestHealthyAsync())?.Id));
         var entry = Assert.Single(active.Entries);
         Assert.Equal((LayoutEntryState.Fulfilled, 0x101L), (entry.State, entry.MatchedHwnd));
-    }
-
-    [Theory]
-    [InlineData(false, true)]
-    [InlineData(true, false)]
-    public async Task A_state_unchanged_for_the_healthy_mark_interval_is_marked_healthy_unless_suppressed(bool suppressed, bool healthy)
-    {
-        using var rig = new Rig(adoption: false, healthyMarkSeconds: 0);
-        if (suppressed)
-            rig.Monitor.SuppressHealthyMarks(TimeSpan.FromMinutes(2));
-
-        await rig.CaptureAsync();
-
-        var latest = await rig.Graph.Snapshots.GetLatestAsync();
-        Assert.Equal(healthy, (await rig.Graph.Snapshots.GetLatestHealthyAsync())?.Id == latest!.Id);
     }
 
     [Fact]

@@ -1,5 +1,7 @@
+using System.Reflection;
 using ProjectDesk.Adapters.Abstractions;
 using ProjectDesk.Adapters.Generic;
+using ProjectDesk.Application.Capture;
 using ProjectDesk.Application.Lifecycle;
 using ProjectDesk.Application.Restore;
 using ProjectDesk.Application.Services;
@@ -125,7 +127,6 @@ public sealed class LayoutEnforcerTests
     [Theory]
     [InlineData(RestoreWindowState.Succeeded, 0x301L, LayoutEntryState.Fulfilled)]
     [InlineData(RestoreWindowState.Partial, 0x301L, LayoutEntryState.PlacementFailed)]
-    [InlineData(RestoreWindowState.Skipped, null, LayoutEntryState.Dismissed)]
     [InlineData(RestoreWindowState.RequiresUserAction, null, LayoutEntryState.Pending)]
     public async Task Restore_activation_holds_placed_windows_and_waits_for_the_others(RestoreWindowState status, long? hwnd, LayoutEntryState state)
     {
@@ -165,5 +166,108 @@ public sealed class LayoutEnforcerTests
             ("generic|app|Open", LayoutEntryState.Fulfilled, 0x401L),
             ("generic|app|Waiting", LayoutEntryState.Ambiguous, null),
         ], entries);
+    }
+
+    [Fact]
+    public async Task A_held_window_that_closes_is_placed_again_when_it_reopens_and_released_once_confirmed_closed()
+    {
+        var rig = new Rig();
+        rig.Windows.Add(0x501, NotesTitle, "notepad", "");
+        await rig.Enforcer.ActivateFromInitialLearnAsync(await rig.SaveSnapshotAsync(("notepad", NotesTitle, 0x501)));
+        async Task<(LayoutEntryState, long?)> PassAsync()
+        {
+            await rig.Enforcer.ApplyNowAsync();
+            var entry = Assert.Single(await rig.StoredEntriesAsync());
+            return (entry.State, entry.MatchedHwnd);
+        }
+
+        rig.Windows.Remove(0x501);
+        Assert.Equal((LayoutEntryState.MissingObserved, 0x501L), await PassAsync());
+        rig.Windows.Add(0x502, NotesTitle, "notepad", "");
+        Assert.Equal((LayoutEntryState.Fulfilled, 0x502L), await PassAsync());
+        Assert.Contains((0x502, rig.Target), rig.Desktops.Moves);
+
+        rig.Windows.Remove(0x502);
+        Assert.Equal((LayoutEntryState.MissingObserved, 0x502L), await PassAsync());
+        // Missing for longer than the enforcer waits before it confirms a close.
+        var missingSince = (Dictionary<Guid, DateTimeOffset>)typeof(LayoutEnforcer)
+            .GetField("_missingSince", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(rig.Enforcer)!;
+        foreach (var id in missingSince.Keys.ToList())
+            missingSince[id] -= TimeSpan.FromMinutes(3);
+        Assert.Equal((LayoutEntryState.ClosedConfirmed, null), await PassAsync());
+        Assert.Empty(await rig.Enforcer.GetPendingRowsAsync());
+    }
+
+    [Fact]
+    public async Task A_window_waiting_for_its_program_stays_in_the_layout_across_an_adoption()
+    {
+        var graph = new TestGraph();
+        var enforcer = graph.CreateEnforcer();
+        await enforcer.ActivateFromConfirmedSessionAsync(await graph.SaveSnapshotAsync(DateTimeOffset.UtcNow, titles: "Calculadora"));
+        await enforcer.ApplyNowAsync();
+        Assert.Equal(LayoutEntryState.MissingObserved, Assert.Single(await enforcer.GetPendingRowsAsync()).State);
+        var adoption = new LayoutAdoptionPolicy(graph.Capture, graph.Snapshots, graph.Layouts, enforcer, stabilitySeconds: 3);
+        graph.Windows.Add(0x101, "notas.txt - Editor", "editor", "C:/Apps/editor.exe");
+        // The adoption policy's shortest quiet period.
+        await Task.Delay(TimeSpan.FromSeconds(3.2));
+
+        await adoption.TryAdoptAsync();
+
+        Assert.Equal(LayoutIntentSource.AutoAdopt, (await graph.Layouts.GetActiveAsync())!.Source);
+        Assert.Equal("Calculadora", Assert.Single(await enforcer.GetPendingRowsAsync()).WindowTitle);
+    }
+
+    [Fact]
+    public async Task A_row_unticked_in_the_preview_stays_pending_after_the_restore()
+    {
+        var graph = new TestGraph();
+        var enforcer = graph.CreateEnforcer();
+        var snapshot = await graph.SaveSnapshotAsync(DateTimeOffset.UtcNow, titles: "Calculadora");
+        var preview = new RestorePreviewSession(await graph.Restore.PlanAsync(snapshot));
+        preview.SetEnabled(snapshot.WindowSnapshots.Single().Id, false);
+
+        await graph.Restore.ExecuteAsync(preview.Plan, snapshot);
+
+        Assert.Equal("Calculadora", Assert.Single(await enforcer.GetPendingRowsAsync()).WindowTitle);
+    }
+
+    [Fact]
+    public async Task Restoring_one_desktop_keeps_the_layout_entries_of_the_others()
+    {
+        var graph = new TestGraph();
+        var enforcer = graph.CreateEnforcer();
+        graph.Windows.Add(0x100, "notas.txt - Editor", "editor", "C:/Apps/editor.exe");
+        graph.Windows.Add(0x200, "Planilha", "sheet", "C:/Apps/sheet.exe");
+        graph.Desktops.PutWindow(0x100, graph.Desktops.AddDesktop("Projeto A").Id);
+        graph.Desktops.PutWindow(0x200, graph.Desktops.AddDesktop("Projeto B").Id);
+        var snapshot = await graph.Capture.CaptureOnceAsync(isAutomatic: false);
+        await enforcer.ActivateFromInitialLearnAsync(snapshot);
+
+        var spaceA = snapshot.WindowSnapshots.Single(w => w.ProcessName == "editor").ProjectSpaceId;
+        await graph.Restore.ExecuteAsync((await graph.Restore.PlanWorkspaceAsync(spaceA))!);
+
+        var entries = (await graph.Layouts.GetActiveAsync())!.Entries;
+        Assert.Equal([(LayoutEntryState.Fulfilled, 0x100L), (LayoutEntryState.Fulfilled, 0x200L)],
+            entries.Select(e => (e.State, e.MatchedHwnd)).OrderBy(e => e.MatchedHwnd));
+    }
+
+    [Theory]
+    [InlineData(true)]
+    [InlineData(false)]
+    public async Task Restore_stops_the_enforcer_for_the_run_and_starts_it_again_only_if_it_was_running(bool running)
+    {
+        var graph = new TestGraph();
+        using var enforcer = graph.CreateEnforcer();
+        graph.Windows.Add(0x100, "notas.txt - Editor", "editor", "C:/Apps/editor.exe");
+        var snapshot = await graph.Capture.CaptureOnceAsync(isAutomatic: false);
+        if (running)
+            enforcer.Start();
+        bool? runningDuringRestore = null;
+        // Raised inside the run, when the restore activates its layout.
+        enforcer.Changed += () => runningDuringRestore ??= enforcer.IsRunning;
+
+        await graph.Restore.RestoreAsync(snapshot);
+
+        Assert.Equal((false, running), (runningDuringRestore, enforcer.IsRunning));
     }
 }
