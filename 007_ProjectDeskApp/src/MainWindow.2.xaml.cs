@@ -462,54 +462,10 @@ public partial class MainWindow : Window
         ThemeService.Apply(settings.Theme);
         RefreshChromiumNmStatus();
 
-        var version = WindowsVersionDetector.Detect();
-
         // Result is unused here; the call is only awaited.
         await _services.Snapshots.GetLatestAsync();
         var projects = await _services.ProjectSpaces.ListAsync();
-        var enabledSpaces = projects.Count(p => p.IsEnabled);
-        var windows = _services.Windows.EnumerateManageableWindows();
-        var pendingCount = await _services.LayoutEnforcer.GetPendingCountAsync();
-        var enforcing = _services.LayoutEnforcer.IsRunning;
-
-        DashMonitoring.Text = "Monitoramento: " + (_services.Monitoring.IsRunning ? "ativo" : "pausado");
-        await RefreshTopologyDashAsync().ConfigureAwait(true);
-        var healthy = await _services.Snapshots.GetLatestHealthyAsync().ConfigureAwait(true);
-        var active = await _services.Layouts.GetActiveAsync().ConfigureAwait(true);
-        // Shows the protected checkpoint only when a healthy snapshot exists and differs from the
-        // active layout's snapshot.
-        var activeSnapshot = active is null ? null : await _services.Snapshots.GetByIdAsync(active.SnapshotId);
-        DashSnapshot.Text = activeSnapshot is null
-            ? "Nenhum layout desejado definido ainda"
-            : healthy is null || healthy.Id == activeSnapshot.Id
-                ? $"Layout desejado: {activeSnapshot.UpdatedAt.ToLocalTime():g}"
-                : $"Layout desejado: {activeSnapshot.UpdatedAt.ToLocalTime():g} · Checkpoint protegido: {healthy.UpdatedAt.ToLocalTime():g}";
-        // The floors shown (1 s and 3 s) come from this text only; e.g. ReconcileSeconds 0 and
-        // StablePlacementSeconds 2 display as 1 s and 3 s.
-        DashCaptureInterval.Text =
-            $"Observa a cada {Math.Max(1, settings.ReconcileSeconds)} s; " +
-            $"após {Math.Max(3, settings.StablePlacementSeconds)} s sem mudanças, " +
-            "atualiza o layout desejado. Fechar uma janela preserva sua memória. Criar checkpoint guarda uma cópia protegida.";
-        DashDesktops.Text = $"áreas monitoradas: {enabledSpaces}";
-        DashWindows.Text = $"Janelas monitoradas: {windows.Count}";
-        // Counts distinct display names case-insensitively, so two windows of one program count
-        // once and blank names are dropped.
-        var liveAppCount = windows
-            .Select(w => ProjectDeskWindow.FormatProcessDisplayName(w.ProcessName))
-            .Where(n => !string.IsNullOrWhiteSpace(n))
-            .Distinct(StringComparer.OrdinalIgnoreCase)
-            .Count();
-        DashPrograms.Text = $"Programas monitorados: {liveAppCount}";
-        DashRestore.Text = !enforcing
-            ? pendingCount > 0
-                ? $"Pausado — {pendingCount} pendência(s) guardada(s), aplique na aba Pendências"
-                : "Pausado — nada será movido automaticamente"
-            : pendingCount > 0
-                ? $"Ativo — {pendingCount} janela(s) aguardando o programa abrir"
-                : "Ativo — sem pendências";
-        DashWindowsBuild.Text =
-            $"Windows {version.DisplayVersion} build {version.Build}.{version.Revision} | " +
-            $"backend {(version.CompatibilityOk ? "OK" : "limitado")}";
+        var (windows, liveAppCount, enabledSpaces) = await RefreshDashboardCardsAsync().ConfigureAwait(true);
         StatusLine.Text = _services.VirtualDesktopStalled
             ? "Áreas de trabalho não estão respondendo — algumas janelas podem não ser classificadas"
             : $"Pronto — {windows.Count} janelas / {liveAppCount} programas / {enabledSpaces} áreas";
