@@ -40,13 +40,14 @@ public sealed class FileExplorerAdapter : IApplicationAdapter
         var folderPath = GetFolderPath(snapshot.ContentPayloadJson);
         if (string.IsNullOrWhiteSpace(folderPath))
         {
-            // Without a saved path nothing specific can be opened, so the plan asks for the shell
-            // fallback and a longer 20 s wait.
+            // Without a saved path nothing specific can be opened, so nothing is launched and the
+            // user has to open the folder.
             return Task.FromResult(new LaunchPlan(
                 Executable: null,
                 Arguments: null,
                 WorkingDirectory: null,
-                WaitTimeout: TimeSpan.FromSeconds(20)));
+                WaitTimeout: TimeSpan.FromSeconds(20),
+                RequiresUserLaunch: true));
         }
 
         // Quoting keeps a path with spaces as a single argument to explorer.exe.

@@ -32,12 +32,14 @@ public sealed class GenericAdapter : IApplicationAdapter
 
     public Task<LaunchPlan> CreateLaunchPlanAsync(WindowSnapshot snapshot, WindowRule? rule = null, CancellationToken cancellationToken = default)
     {
-        // A blank executable is read by the planner as a launch the user has to do.
+        // Without an executable path (e.g. an elevated process) there is nothing to launch; the
+        // user has to start it.
         return Task.FromResult(new LaunchPlan(
             Executable: snapshot.ExecutablePath ?? string.Empty,
             Arguments: string.Empty,
             WorkingDirectory: string.Empty,
-            WaitTimeout: TimeSpan.FromSeconds(15)));
+            WaitTimeout: TimeSpan.FromSeconds(15),
+            RequiresUserLaunch: string.IsNullOrWhiteSpace(snapshot.ExecutablePath)));
     }
 
     public Task<AdapterLaunchResult> LaunchAsync(LaunchPlan plan, CancellationToken cancellationToken = default)

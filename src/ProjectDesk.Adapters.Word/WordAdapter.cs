@@ -45,10 +45,11 @@ public sealed class WordAdapter : IApplicationAdapter
 
     public Task<LaunchPlan> CreateLaunchPlanAsync(WindowSnapshot snapshot, WindowRule? rule = null, CancellationToken cancellationToken = default)
     {
-        // Without a saved path there is no document to reopen, so the user has to open it.
+        // Without a saved path there is no document to reopen, so nothing is launched and the user
+        // has to open it.
         var documentPath = PayloadPath(snapshot.ContentPayloadJson);
         return Task.FromResult(new LaunchPlan(
-            Executable: snapshot.ExecutablePath ?? string.Empty,
+            Executable: documentPath is null ? string.Empty : snapshot.ExecutablePath ?? string.Empty,
             Arguments: documentPath is null ? string.Empty : $"\"{documentPath}\"",
             WorkingDirectory: string.Empty,
             WaitTimeout: TimeSpan.FromSeconds(30),

@@ -941,6 +941,11 @@ public sealed class RestoreCoordinator
                     hwnd = existing;
                     launched = true;
                 }
+                else if (plan.RequiresUserLaunch || string.IsNullOrWhiteSpace(plan.Executable))
+                {
+                    // Nothing to launch, as in the planner: the user opens the program.
+                    return Result(saved, RestoreWindowState.RequiresUserAction, match, plan.Notes ?? "Requer lançamento manual.");
+                }
                 else
                 {
                     var launchRequest = new ContentLaunchRequest(
@@ -955,17 +960,9 @@ public sealed class RestoreCoordinator
                         .LaunchAsync(launchRequest, cancellationToken)
                         .ConfigureAwait(true);
 
-                    // A failed launch counts as NeedsUserAction when the plan says the user must
-                    // launch the app; otherwise it counts as Failed.
                     if (!launchResult.Success)
                     {
-                        return Result(
-                            saved,
-                            plan.RequiresUserLaunch
-                                ? RestoreWindowState.RequiresUserAction
-                                : RestoreWindowState.Failed,
-                            match,
-                            launchResult.Message);
+                        return Result(saved, RestoreWindowState.Failed, match, launchResult.Message);
                     }
 
                     // The launch wait is clamped to between 1 and 5 seconds. Example: a plan

@@ -41,14 +41,14 @@ public sealed class WordAdapterTests
     }
 
     [Theory]
-    [InlineData(SavedPayload, "\"C:\\Docs\\Relatorio.docx\"", false)]
-    [InlineData("""{"document":"Documento1","documentPath":null}""", "", true)]
-    public async Task LaunchPlan_ReopensTheSavedDocument(string payload, string expectedArguments, bool requiresUser)
+    [InlineData(SavedPayload, @"C:\Office\WINWORD.EXE", "\"C:\\Docs\\Relatorio.docx\"", false)]
+    [InlineData("""{"document":"Documento1","documentPath":null}""", "", "", true)]
+    public async Task LaunchPlan_ReopensTheSavedDocumentOrLeavesItToTheUser(string payload, string expectedExecutable, string expectedArguments, bool requiresUser)
     {
         var snapshot = new WindowSnapshot { AdapterId = "word", ExecutablePath = @"C:\Office\WINWORD.EXE", ContentPayloadJson = payload };
 
         var plan = await _adapter.CreateLaunchPlanAsync(snapshot);
 
-        Assert.Equal((@"C:\Office\WINWORD.EXE", expectedArguments, requiresUser), (plan.Executable, plan.Arguments, plan.RequiresUserLaunch));
+        Assert.Equal((expectedExecutable, expectedArguments, requiresUser), (plan.Executable, plan.Arguments, plan.RequiresUserLaunch));
     }
 }

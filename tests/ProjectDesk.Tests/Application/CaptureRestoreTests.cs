@@ -69,10 +69,11 @@ public sealed class CaptureRestoreTests
         var byProgram = result.Windows.ToDictionary(w => w.ProgramName);
         Assert.Equal((RestoreWindowState.Succeeded, RestoreWindowState.Succeeded, 0x100L, 0x201L),
             (byProgram["editor"].Status, byProgram["calc"].Status, byProgram["editor"].MatchedHwnd, byProgram["calc"].MatchedHwnd));
-        Assert.Null(byProgram["remote"].MatchedHwnd);
+        Assert.Equal((RestoreWindowState.RequiresUserAction, null), (byProgram["remote"].Status, byProgram["remote"].MatchedHwnd));
         var editor = graph.Windows.GetWindow(0x100);
         Assert.Equal((40, 30, deskA.Id), (editor.Left, editor.Top, await graph.Desktops.GetDesktopIdForWindowAsync(0x100)));
         Assert.Equal(deskB.Id, await graph.Desktops.GetDesktopIdForWindowAsync(0x201));
-        Assert.Equal(calc, graph.Launcher.Requests.Select(r => r.FileName).Single(File.Exists));
+        // Only the program with an executable is launched; the one without is left to the user.
+        Assert.Equal(calc, Assert.Single(graph.Launcher.Requests).FileName);
     }
 }

@@ -20,12 +20,12 @@ public class FileExplorerAdapterTests
     [InlineData("{\"folderPath\":\"C:\\\\Work Dir\"}", "explorer.exe", "\"C:\\Work Dir\"", 15)]
     [InlineData(null, null, null, 20)]
     [InlineData("not json", null, null, 20)]
-    public async Task CreateLaunchPlan_OpensTheSavedFolderOrLeavesTheShellFallback(string? payload, string? executable, string? arguments, int waitSeconds)
+    public async Task CreateLaunchPlan_OpensTheSavedFolderOrLeavesItToTheUser(string? payload, string? executable, string? arguments, int waitSeconds)
     {
         var plan = await _adapter.CreateLaunchPlanAsync(new WindowSnapshot { ContentPayloadJson = payload });
 
         Assert.Equal((executable, arguments, TimeSpan.FromSeconds(waitSeconds)), ((string?)plan.Executable, (string?)plan.Arguments, plan.WaitTimeout));
-        Assert.False(plan.PreferExistingWindows);
+        Assert.Equal((false, executable is null), (plan.PreferExistingWindows, plan.RequiresUserLaunch));
     }
 
     [Theory]
