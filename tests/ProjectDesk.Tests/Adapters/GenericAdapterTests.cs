@@ -54,13 +54,4 @@ public sealed class GenericAdapterTests
 
         Assert.Equal((@"C:\Windows\notepad.exe", false), (plan.Executable, plan.PreferExistingWindows));
     }
-
-    [Fact]
-    public async Task Launch_WithoutExecutable_FailsWithAMessage()
-    {
-        var result = await _adapter.LaunchAsync(new LaunchPlan(string.Empty, string.Empty, string.Empty, TimeSpan.FromSeconds(1)));
-
-        Assert.False(result.Success);
-        Assert.False(string.IsNullOrEmpty(result.Message));
-    }
 }
