@@ -9,6 +9,7 @@ using ProjectDesk.App.Overlay;
 using ProjectDesk.App.Theme;
 using ProjectDesk.App.Tray;
 using ProjectDesk.Application.Composition;
+using ProjectDesk.Application.Lifecycle;
 using ProjectDesk.Application.Settings;
 using ProjectDesk.Domain.Enums;
 using ProjectDesk.Infrastructure.Startup;
@@ -455,12 +456,16 @@ public partial class App : WpfApp
         }
         try
         {
+            // WPF answers WM_QUERYENDSESSION too and its posted Shutdown runs before WM_ENDSESSION
+            // reaches the hook, so an end still requested at exit is confirmed here.
+            if (_services?.SessionLifecycle is { State: SessionLifecycleState.EndingRequested } lifecycle)
+                lifecycle.ConfirmEndAsync().GetAwaiter().GetResult();
             if (_services is not null)
                 await _services.Monitoring.StopSessionAsync();
         }
         catch
         {
-            // ignore monitoring shutdown failures on exit
+            // ignore session and monitoring shutdown failures on exit
         }
         // Services are disposed last because the hotkeys, overlay and tray were built from them.
         _globalHotkeys?.Dispose();
