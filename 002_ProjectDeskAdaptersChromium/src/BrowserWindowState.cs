@@ -62,6 +62,9 @@ public static class BrowserWindowStateStore
         ArgumentNullException.ThrowIfNull(state);
         // Blank ids are dropped without error, since they cannot serve as keys.
         if (string.IsNullOrWhiteSpace(state.LogicalBrowserWindowId)) return;
+        // Chrome and Edge each run their own host on this one file: the other's newer writes are
+        // taken up first, so the write below keeps their windows.
+        ReloadIfStale();
         ByLogicalId[state.LogicalBrowserWindowId] = state;
         // A zero handle adds no mapping; the state is still stored and reachable through the
         // zero-handle lookup.
@@ -160,9 +163,9 @@ public static class BrowserWindowStateStore
                     Directory.CreateDirectory(dir);
                 var arr = ByLogicalId.Values.ToArray();
                 File.WriteAllText(StorePath, JsonSerializer.Serialize(arr));
-                // Stamps the load time after our own write, so ReloadIfStale sees mtime <=
-                // _lastLoadUtc and skips re-reading the file just written.
-                _lastLoadUtc = DateTime.UtcNow;
+                // Stamps the load time with our own write's mtime, so ReloadIfStale skips re-reading
+                // the file just written but not a later write of another process.
+                _lastLoadUtc = File.GetLastWriteTimeUtc(StorePath);
             }
             catch
             {

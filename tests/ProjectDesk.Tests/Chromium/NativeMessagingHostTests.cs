@@ -11,16 +11,8 @@ public sealed class NativeMessagingHostTests
     [Fact]
     public async Task Host_AnswersEachFrame_StoresTheState_AndKeepsItOnMalformedMessages()
     {
-        // The host runs as the browser starts it, with its own data folder.
         var dataHome = TestEnvironment.NewFolder();
-        var start = new ProcessStartInfo("dotnet", $"\"{Path.Combine(AppContext.BaseDirectory, "ProjectDesk.NativeMessagingHost.dll")}\"")
-        {
-            RedirectStandardInput = true,
-            RedirectStandardOutput = true,
-        };
-        start.Environment["XDG_DATA_HOME"] = dataHome;
-        start.Environment["LOCALAPPDATA"] = dataHome;
-        using var host = Process.Start(start)!;
+        using var host = StartHost(dataHome);
 
         string[] messages =
         [
@@ -28,16 +20,10 @@ public sealed class NativeMessagingHostTests
             """{"type":"windowState","logicalBrowserWindowId":"w1","browser":"chrome","profile":"Default","tabs":[{"title":"sem url"}]}""",
             "{not json",
         ];
-        var stdin = host.StandardInput.BaseStream;
-        foreach (var body in messages.Select(Encoding.UTF8.GetBytes))
-        {
-            var header = new byte[4];
-            BinaryPrimitives.WriteInt32LittleEndian(header, body.Length);
-            stdin.Write(header);
-            stdin.Write(body);
-        }
+        foreach (var message in messages)
+            Send(host, message);
 
-        stdin.Close();
+        host.StandardInput.Close();
         using var stdout = new MemoryStream();
         await host.StandardOutput.BaseStream.CopyToAsync(stdout);
         await host.WaitForExitAsync();
@@ -55,5 +41,52 @@ public sealed class NativeMessagingHostTests
         var stored = JsonSerializer.Deserialize<BrowserWindowState[]>(
             File.ReadAllText(Path.Combine(dataHome, "ProjectDeskRestore", "browser-state.json")))!;
         Assert.Equal("https://exemplo.com/ação", Assert.Single(Assert.Single(stored).Tabs).Url);
+    }
+
+    [Fact]
+    public async Task HostsOfChromeAndEdge_KeepEachOthersWindowsInTheOneFile()
+    {
+        var dataHome = TestEnvironment.NewFolder();
+        using var chrome = StartHost(dataHome);
+        using var edge = StartHost(dataHome);
+
+        // Each answer is awaited, so every write lands before the next message.
+        foreach (var (host, browser) in new[] { (chrome, "chrome"), (edge, "edge"), (chrome, "chrome") })
+        {
+            Send(host, $$"""{"type":"windowState","logicalBrowserWindowId":"{{browser}}-1","browser":"{{browser}}","profile":"p","tabs":[]}""");
+            var header = new byte[4];
+            await host.StandardOutput.BaseStream.ReadExactlyAsync(header);
+            await host.StandardOutput.BaseStream.ReadExactlyAsync(new byte[BinaryPrimitives.ReadInt32LittleEndian(header)]);
+        }
+
+        chrome.StandardInput.Close();
+        edge.StandardInput.Close();
+        await Task.WhenAll(chrome.WaitForExitAsync(), edge.WaitForExitAsync());
+        var stored = JsonSerializer.Deserialize<BrowserWindowState[]>(
+            File.ReadAllText(Path.Combine(dataHome, "ProjectDeskRestore", "browser-state.json")))!;
+        Assert.Equal(["chrome-1", "edge-1"], stored.Select(s => s.LogicalBrowserWindowId).Order());
+    }
+
+    /// <summary>The host as a browser starts it, with the given data folder.</summary>
+    private static Process StartHost(string dataHome)
+    {
+        var start = new ProcessStartInfo("dotnet", $"\"{Path.Combine(AppContext.BaseDirectory, "ProjectDesk.NativeMessagingHost.dll")}\"")
+        {
+            RedirectStandardInput = true,
+            RedirectStandardOutput = true,
+        };
+        start.Environment["XDG_DATA_HOME"] = dataHome;
+        start.Environment["LOCALAPPDATA"] = dataHome;
+        return Process.Start(start)!;
+    }
+
+    private static void Send(Process host, string message)
+    {
+        var body = Encoding.UTF8.GetBytes(message);
+        var header = new byte[4];
+        BinaryPrimitives.WriteInt32LittleEndian(header, body.Length);
+        host.StandardInput.BaseStream.Write(header);
+        host.StandardInput.BaseStream.Write(body);
+        host.StandardInput.BaseStream.Flush();
     }
 }
