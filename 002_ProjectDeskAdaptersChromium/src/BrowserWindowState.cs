@@ -180,7 +180,14 @@ public static class BrowserWindowStateStore
         {
             try
             {
-                if (!File.Exists(StorePath)) return;
+                // No file (never written, or cleared from the settings page) is an empty store.
+                if (!File.Exists(StorePath))
+                {
+                    ByLogicalId.Clear();
+                    HwndToLogical.Clear();
+                    return;
+                }
+
                 var mtime = File.GetLastWriteTimeUtc(StorePath);
                 // Reloads only when another writer touched the file after our last load or write.
                 if (mtime <= _lastLoadUtc) return;

@@ -127,7 +127,10 @@ public sealed class LocalDataMaintenance(SqliteConnectionFactory connections, La
         return discard.Count;
     }
 
-    /// <summary>Deletes browser-state.json; false when there was none.</summary>
+    /// <summary>
+    /// Deletes browser-state.json; false when there was none. The running store finds its file gone
+    /// and empties itself, until the extension reports again.
+    /// </summary>
     public bool ClearBrowserState()
     {
         var path = Path.Combine(DataFolder, BrowserStateFileName);

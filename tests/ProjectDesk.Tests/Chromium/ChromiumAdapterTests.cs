@@ -1,8 +1,10 @@
 using System.Text.Json;
 using ProjectDesk.Adapters.Abstractions;
 using ProjectDesk.Adapters.Chromium;
+using ProjectDesk.Application.Privacy;
 using ProjectDesk.Domain.Entities;
 using ProjectDesk.Domain.Matching;
+using ProjectDesk.Infrastructure.Sqlite;
 
 namespace ProjectDesk.Tests.Chromium;
 
@@ -38,6 +40,20 @@ public sealed class ChromiumAdapterTests
 
         BrowserWindowStateStore.Remove(0x102);
         Assert.False(BrowserWindowStateStore.TryGet(0x101, out _));
+    }
+
+    [Fact]
+    public async Task ClearingBrowserState_EmptiesTheStoreTheAppReads()
+    {
+        BrowserWindowStateStore.Upsert(State("old", "Default", "https://old/") with { Hwnd = 0x501 });
+        // The data folder as AppServices builds it, which holds the store's file.
+        var connections = new SqliteConnectionFactory();
+
+        Assert.True(new LocalDataMaintenance(connections, new LayoutIntentRepository(connections)).ClearBrowserState());
+
+        Assert.Equal(0, BrowserWindowStateStore.GetDiagnostics().WindowCount);
+        Assert.Null((await _adapter.CaptureContentAsync(Window(0x501, "Old", "chrome", "")))!.ContentKey);
+        Assert.False(File.Exists(BrowserWindowStateStore.StorePath));
     }
 
     [Theory]
