@@ -9,7 +9,8 @@ namespace ProjectDesk.Adapters.Abstractions;
 public static class PathNormalization
 {
     /// <summary>
-    /// Returns null for null, blank, or input that is only slashes; "C:\Work\" becomes "C:\Work".
+    /// Returns null for null, blank, or input that is only slashes; "C:\Work\" becomes "C:\Work",
+    /// while a drive root such as "C:\" stays as it is.
     /// Relative paths are never expanded, only rooted ones.
     /// </summary>
     public static string? Normalize(string? path, bool expandFullPath = true)
@@ -17,7 +18,7 @@ public static class PathNormalization
         if (string.IsNullOrWhiteSpace(path))
             return null;
 
-        var value = path.Trim().TrimEnd('\\', '/');
+        var value = TrimTrailingSeparators(path.Trim());
         if (value.Length == 0)
             return null;
 
@@ -28,7 +29,7 @@ public static class PathNormalization
                 // GetFullPath also resolves "." and ".." segments, so "C:\a\..\b" and "C:\b"
                 // compare equal.
                 if (Path.IsPathRooted(value))
-                    value = Path.GetFullPath(value).TrimEnd('\\', '/');
+                    value = TrimTrailingSeparators(Path.GetFullPath(value));
             }
             catch
             {
@@ -37,6 +38,16 @@ public static class PathNormalization
         }
 
         return value;
+    }
+
+    /// <summary>
+    /// A drive root keeps its separator: "C:\" trimmed to "C:" would name the drive's current
+    /// directory instead.
+    /// </summary>
+    private static string TrimTrailingSeparators(string value)
+    {
+        var trimmed = value.TrimEnd('\\', '/');
+        return trimmed.EndsWith(':') && trimmed.Length < value.Length ? value[..(trimmed.Length + 1)] : trimmed;
     }
 
     public static bool SamePath(string? first, string? second, bool expandFullPath = true)

@@ -89,7 +89,8 @@ public static class ProcessLaunch
         }
 
         // Shell hosts are allowed only without inline-command switches. The check is a substring
-        // test, so any argument containing "/c" (for example "/config") is also refused.
+        // test, so any argument containing "/c" or "-e" (for example "/config" or
+        // "-ExecutionPolicy") is also refused.
         if (IsShellHost(executable) && LooksLikeInlineShellInvocation(normalizedArguments))
         {
             error = "Lançamento automático via interpretador de shell não é permitido.";
@@ -187,11 +188,13 @@ public static class ProcessLaunch
         if (string.IsNullOrWhiteSpace(arguments))
             return false;
 
+        // PowerShell takes any prefix of a switch name, so "-c", "-e" and "-f" also cover -Command,
+        // -EncodedCommand (and its -ec alias) and -File with their short forms.
         return arguments.Contains("/c", StringComparison.OrdinalIgnoreCase)
                || arguments.Contains("/k", StringComparison.OrdinalIgnoreCase)
-               || arguments.Contains("-Command", StringComparison.OrdinalIgnoreCase)
-               || arguments.Contains("-EncodedCommand", StringComparison.OrdinalIgnoreCase)
-               || arguments.Contains("-File", StringComparison.OrdinalIgnoreCase);
+               || arguments.Contains("-c", StringComparison.OrdinalIgnoreCase)
+               || arguments.Contains("-e", StringComparison.OrdinalIgnoreCase)
+               || arguments.Contains("-f", StringComparison.OrdinalIgnoreCase);
     }
 
     /// <summary>

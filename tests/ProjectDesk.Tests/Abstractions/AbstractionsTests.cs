@@ -15,15 +15,18 @@ public class AbstractionsTests
     }
 
     [Fact]
-    public void File_name_ignores_trailing_slashes_and_blank_is_null()
+    public void File_name_ignores_trailing_slashes_a_drive_root_keeps_its_own_and_blank_is_null()
     {
         Assert.Equal("Tools", PathNormalization.FileName("/opt/Tools/"));
+        Assert.Equal("C:\\", PathNormalization.Normalize("C:\\"));
         Assert.Null(PathNormalization.Normalize("//"));
     }
 
     [Theory]
     [InlineData("app.exe & del x", null)]
     [InlineData("cmd.exe", "/c calc")]
+    [InlineData("powershell.exe", "-NoProfile -enc ZQBjAGgAbwA=")]
+    [InlineData("pwsh", "-c Get-Process")]
     [InlineData("\"unterminated", null)]
     [InlineData(" ", null)]
     public void Unsafe_or_unreadable_launch_commands_are_refused(string command, string? arguments)
