@@ -354,9 +354,11 @@ public sealed class CaptureCoordinator
         {
             var keep = globals[0];
             var mustPersist = false;
-            if (!keep.IsGlobalSpace)
+            // A legacy row may have been disabled, earlier or by the stale-desktop pass above.
+            if (!keep.IsGlobalSpace || !keep.IsEnabled)
             {
                 keep.IsGlobalSpace = true;
+                keep.IsEnabled = true;
                 mustPersist = true;
             }
 

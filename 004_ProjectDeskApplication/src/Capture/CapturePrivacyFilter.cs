@@ -18,7 +18,7 @@ public sealed class CapturePrivacyFilter
         IEnumerable<string> classes,
         IEnumerable<string> titleContains)
     {
-        _processes = NormalizeList(processes);
+        _processes = NormalizeList(processes, stripExe: true);
         _classes = NormalizeList(classes);
         _titleContains = NormalizeList(titleContains);
     }
@@ -85,14 +85,14 @@ public sealed class CapturePrivacyFilter
     public static CapturePrivacyFilter Empty { get; } = new(Array.Empty<string>(), Array.Empty<string>(), Array.Empty<string>());
 
     /// <summary>
-    /// A trailing ".exe" is stripped so "notepad.exe" and "notepad" in settings match the same
-    /// stems.
+    /// For process lists a trailing ".exe" is stripped so "notepad.exe" and "notepad" in settings
+    /// match the same stems; classes and titles are kept whole.
     /// </summary>
-    private static string[] NormalizeList(IEnumerable<string> items) =>
+    private static string[] NormalizeList(IEnumerable<string> items, bool stripExe = false) =>
         (items ?? Array.Empty<string>())
         .Select(s => s.Trim())
         .Where(s => s.Length > 0)
-        .Select(s => s.EndsWith(".exe", StringComparison.OrdinalIgnoreCase) ? s[..^4] : s)
+        .Select(s => stripExe && s.EndsWith(".exe", StringComparison.OrdinalIgnoreCase) ? s[..^4] : s)
         .Distinct(StringComparer.OrdinalIgnoreCase)
         .ToArray();
 

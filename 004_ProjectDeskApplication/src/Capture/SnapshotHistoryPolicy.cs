@@ -60,8 +60,9 @@ public sealed class SnapshotHistoryPolicy(
         var keep = new HashSet<Guid>(
             history.Take(RecentCount).Select(s => s.Id));
 
-        // Every healthy snapshot is kept regardless of age, so only unhealthy ones can be pruned.
-        foreach (var s in history.Where(s => s.IsHealthy))
+        // The latest healthy snapshot is kept regardless of age, so a restore always finds one;
+        // older healthy ones are kept only by the other rules.
+        foreach (var s in history.Where(s => s.IsHealthy).Take(1))
         {
             keep.Add(s.Id);
         }
@@ -90,7 +91,7 @@ public sealed class SnapshotHistoryPolicy(
         var now = DateTimeOffset.UtcNow;
         // The cutoff is midnight UTC D days back, so a snapshot from early on the first day still
         // counts as inside the window.
-        var cutoff = now.Date.AddDays(-RetentionDays);
+        var cutoff = now.UtcDateTime.Date.AddDays(-RetentionDays);
 
         // Keep the snapshot richest in each day (window_count DESC) within the retention window.
         foreach (var by in history.Where(s => s.UpdatedAt >= cutoff)

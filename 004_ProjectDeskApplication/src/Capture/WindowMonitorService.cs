@@ -248,6 +248,9 @@ public sealed class WindowMonitorService : IDisposable
         {
             if (_lifecycle?.IsFrozen == true)
             {
+                // A stable commit requested now is dropped, as a pause drops it; left set, the
+                // finally below would queue this capture again without end.
+                Interlocked.Exchange(ref _stableCommitRequested, 0);
                 return;
             }
 
@@ -257,25 +260,27 @@ public sealed class WindowMonitorService : IDisposable
                 isAutomatic: true,
                 skipPersistIfHashEquals: previousHash).ConfigureAwait(false);
             var hash = _capture.LastComputedHash ?? SessionStateHasher.Compute(snapshot);
-            // An identical hash means nothing is new, so the state hash, the snapshot id, the
-            // observed HWNDs and the prune counter are left unchanged.
+            // An identical hash means nothing is new, so the state hash, the snapshot id and the
+            // prune counter are left unchanged; the observed HWNDs are refreshed either way, since
+            // an app can recreate its window without changing the hash.
             var identical = previousHash is not null && string.Equals(hash, previousHash, StringComparison.Ordinal);
+
+            lock (_sync)
+            {
+                foreach (var window in snapshot.WindowSnapshots)
+                {
+                    if (window.SourceHwnd is { } hwnd && hwnd != 0)
+                    {
+                        _lastObservedWindows[hwnd] = window;
+                    }
+                }
+            }
 
             if (!identical)
             {
                 _lastStateHash = hash;
                 _lastSnapshotId = snapshot.Id;
                 _capturesSincePrune++;
-                lock (_sync)
-                {
-                    foreach (var window in snapshot.WindowSnapshots)
-                    {
-                        if (window.SourceHwnd is { } hwnd && hwnd != 0)
-                        {
-                            _lastObservedWindows[hwnd] = window;
-                        }
-                    }
-                }
                 // HWNDs are not persisted by default. On an identical fingerprint some HWNDs
                 // can still change (an app recreating its window without altering the
                 // fingerprint), so the last observed HWNDs are re-attached to the persisted

@@ -196,6 +196,9 @@ public sealed class RestoreCoordinator
         }
 
         var opened = 0;
+        // As for blank instances, matched and just-opened folder windows are reserved, so two
+        // saved windows of one folder never resolve to one live window.
+        var reserved = new HashSet<nint>();
         foreach (var saved in folders)
         {
             cancellationToken.ThrowIfCancellationRequested();
@@ -207,9 +210,10 @@ public sealed class RestoreCoordinator
             }
 
             var candidates = _windows.EnumerateManageableWindows();
-            var match = await _matcher.MatchAsync(saved, candidates, cancellationToken).ConfigureAwait(true);
-            if (match.CanAutoMove)
+            var match = await _matcher.MatchAsync(saved, candidates, cancellationToken, reserved).ConfigureAwait(true);
+            if (match.CanAutoMove && match.Candidate is not null)
             {
+                reserved.Add(match.Candidate.Hwnd);
                 continue;
             }
 
@@ -237,6 +241,11 @@ public sealed class RestoreCoordinator
             // Shorter 600 ms pause between Explorer folder launches, giving each window time to
             // appear before the next match.
             await Task.Delay(TimeSpan.FromMilliseconds(600), cancellationToken).ConfigureAwait(true);
+            var opening = await _matcher.MatchAsync(saved, _windows.EnumerateManageableWindows(), cancellationToken, reserved).ConfigureAwait(true);
+            if (opening.CanAutoMove && opening.Candidate is not null)
+            {
+                reserved.Add(opening.Candidate.Hwnd);
+            }
         }
 
         return opened;
@@ -424,8 +433,7 @@ public sealed class RestoreCoordinator
                 saved, snapshot, hwnd, desktopMap, liveDesktops, claimed,
                 cancellationToken: cancellationToken, safeMode: false).ConfigureAwait(true);
             var restored = result.Status is RestoreWindowState.Succeeded
-                or RestoreWindowState.MatchedExisting
-                or RestoreWindowState.Partial;
+                or RestoreWindowState.MatchedExisting;
             if (restored)
             {
                 LogBootstrap.Restore.Information(
@@ -899,9 +907,9 @@ public sealed class RestoreCoordinator
 
         nint? hwnd = match.CanAutoMove ? match.Candidate?.Hwnd : null;
         var adapter = match.Adapter ?? _adapters.FirstOrDefault(a => a.AdapterId == saved.AdapterId);
-        // This flag is true for a window found before launching, so that case reports Restored and
-        // never ReusedExisting. Launched and awaited windows also set it true.
-        var launched = hwnd is not null;
+        // A window found before launching reports MatchedExisting; launched and awaited windows
+        // set this flag and report Succeeded.
+        var launched = false;
 
         if (hwnd is null)
         {

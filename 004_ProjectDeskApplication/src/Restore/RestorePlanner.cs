@@ -250,10 +250,10 @@ public sealed class RestorePlanner
         try
         {
             // Any exception from the adapter becomes a LaunchFailed alert for this one window, so
-            // it never aborts the whole plan. Cancellation raised here is also caught this way.
+            // it never aborts the whole plan; cancellation still cancels the build.
             launch = await adapter.CreateLaunchPlanAsync(saved, null, cancellationToken).ConfigureAwait(true);
         }
-        catch (Exception ex)
+        catch (Exception ex) when (ex is not OperationCanceledException)
         {
             alerts.Add(new RestorePlanAlert(PlanAlertKind.LaunchFailed, ex.Message));
             actions.Add(new RestorePlanAction(PlannedActionKind.RequireUserAction, ex.Message));

@@ -28,7 +28,7 @@ public sealed class TestNotepadLauncher
             {
                 UseShellExecute = true,
             };
-            var process = System.Diagnostics.Process.Start(psi);
+            using var process = System.Diagnostics.Process.Start(psi);
             return Task.FromResult(new AdapterLaunchResult(process != null, process == null ? "Não foi possível iniciar o Notepad." : null, ProcessId: process?.Id));
         }
         catch (Exception ex)

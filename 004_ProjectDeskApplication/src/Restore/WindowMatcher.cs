@@ -166,7 +166,7 @@ public sealed class WindowMatcher
                 // Desktop lookups go through the per-run cache, so each HWND is queried at most
                 // once until ClearDesktopCache is called.
                 desktopId = await GetDesktopCachedAsync(candidate.Hwnd, cancellationToken).ConfigureAwait(false);
-                if (desktopId is { } did && did == expectedDesktop.Value)
+                if (desktopId is { } did && did == expectedDesktop.Value && score > 0)
                 {
                     // The bonus is clamped so the score stays within 0..1; for example 0.9 plus
                     // 0.25 yields 1.0, not 1.15.

@@ -1,4 +1,5 @@
 using ProjectDesk.Application.Settings;
+using ProjectDesk.Domain.Entities;
 using ProjectDesk.Domain.Enums;
 using ProjectDesk.Domain.Restore;
 using ProjectDesk.Domain.Results;
@@ -29,6 +30,23 @@ public sealed class CaptureRestoreTests
         Assert.Equal(("notas.txt - Editor", "generic", desk.Id, 40, 30, 800, 600),
             (window.WindowTitle, window.AdapterId, window.WindowsDesktopGuid, window.NormalLeft, window.NormalTop, window.NormalWidth, window.NormalHeight));
         Assert.Equal("Projeto A", (await graph.ProjectSpaces.GetByIdAsync(window.ProjectSpaceId))!.Name);
+    }
+
+    [Fact]
+    public async Task Pinned_window_is_captured_into_the_legacy_global_space_enabled_again()
+    {
+        var graph = new TestGraph();
+        // Bound to no live desktop, so the pass first disables it as a removed desktop.
+        var legacy = new ProjectSpace { Id = Guid.NewGuid(), Name = "Global" };
+        await graph.ProjectSpaces.UpsertAsync(legacy);
+        graph.Desktops.AddDesktop("Projeto A");
+        graph.Windows.Add(0x100, "Relógio", "clock", "C:/Apps/clock.exe");
+        await graph.Desktops.SetWindowPinnedAsync(0x100, true);
+
+        var window = Assert.Single((await graph.Capture.CaptureOnceAsync(isAutomatic: false)).WindowSnapshots);
+
+        var global = await graph.ProjectSpaces.GetByIdAsync(legacy.Id);
+        Assert.Equal((legacy.Id, true, true, true), (window.ProjectSpaceId, window.IsGlobal, global!.IsGlobalSpace, global.IsEnabled));
     }
 
     [Fact]
@@ -67,7 +85,8 @@ public sealed class CaptureRestoreTests
         var result = await graph.Restore.ExecuteAsync(plan, snapshot);
 
         var byProgram = result.Windows.ToDictionary(w => w.ProgramName);
-        Assert.Equal((RestoreWindowState.Succeeded, RestoreWindowState.Succeeded, 0x100L, 0x201L),
+        // The editor was already open; the calculator was launched.
+        Assert.Equal((RestoreWindowState.MatchedExisting, RestoreWindowState.Succeeded, 0x100L, 0x201L),
             (byProgram["editor"].Status, byProgram["calc"].Status, byProgram["editor"].MatchedHwnd, byProgram["calc"].MatchedHwnd));
         Assert.Equal((RestoreWindowState.RequiresUserAction, null), (byProgram["remote"].Status, byProgram["remote"].MatchedHwnd));
         var editor = graph.Windows.GetWindow(0x100);

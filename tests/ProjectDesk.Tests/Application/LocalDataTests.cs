@@ -8,21 +8,22 @@ public sealed class LocalDataTests
     private static readonly DateTimeOffset Now = DateTimeOffset.UtcNow;
 
     [Fact]
-    public async Task History_pruning_drops_old_unhealthy_snapshots_but_keeps_protected_ones()
+    public async Task History_pruning_drops_old_snapshots_but_keeps_protected_ones_and_the_latest_healthy()
     {
         var graph = new TestGraph();
-        // Oldest first, far outside the retention days; s[0] holds the layout, s[1] is healthy.
+        // Oldest first, far outside the retention days; s[0] holds the layout, s[1] and s[2] are healthy.
         var s = new List<ProjectDesk.Domain.Entities.SessionSnapshot>();
         for (var i = 0; i < 8; i++)
-            s.Add(await graph.SaveSnapshotAsync(Now.AddDays(-400).AddMinutes(i), healthy: i == 1, "w" + i));
+            s.Add(await graph.SaveSnapshotAsync(Now.AddDays(-400).AddMinutes(i), healthy: i is 1 or 2, "w" + i));
         await graph.ActivateLayoutAsync(s[0].Id);
 
-        // The five newest are the richest (ties by time), so only s[2] is left to delete.
+        // The five newest are the richest (ties by time) and s[2] is the latest healthy, so only
+        // the older healthy s[1] is left to delete.
         Assert.Equal(1, await graph.History(recentCount: 1, retentionDays: 1).PruneAsync());
 
         var left = (await graph.Snapshots.ListHistoryAsync()).Select(h => h.Id).ToHashSet();
-        Assert.Equal(s.Where((_, i) => i != 2).Select(x => x.Id).ToHashSet(), left);
-        Assert.Null(await graph.Snapshots.GetWindowByIdAsync(s[2].WindowSnapshots.First().Id));
+        Assert.Equal(s.Where((_, i) => i != 1).Select(x => x.Id).ToHashSet(), left);
+        Assert.Null(await graph.Snapshots.GetWindowByIdAsync(s[1].WindowSnapshots.First().Id));
     }
 
     [Fact]

@@ -105,6 +105,9 @@ public sealed class MonitoringTests
         using var rig = new Rig();
         rig.Lifecycle.OnSuspend();
         await rig.CaptureAsync();
+        // The stable-placement timer firing while frozen on a running monitor.
+        typeof(WindowMonitorService).GetField("_paused", Private)!.SetValue(rig.Monitor, false);
+        typeof(WindowMonitorService).GetMethod("QueueCapture", Private)!.Invoke(rig.Monitor, [true]);
         Assert.Equal(0, await rig.StoredCountAsync());
 
         rig.Lifecycle.OnResume();
