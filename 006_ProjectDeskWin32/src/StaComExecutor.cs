@@ -97,7 +97,11 @@ public sealed class StaComExecutor : IDisposable
             catch (InvalidOperationException) { break; }
 
             if (item is null || item.Abandoned)
+            {
+                // An abandoned item is completed unrun, so it no longer holds the executor stalled.
+                item?.Completion.TrySetCanceled();
                 continue;
+            }
 
             try { item.Completion.TrySetResult(item.Work()); }
             catch (Exception ex) { item.Completion.TrySetException(ex); }
