@@ -442,7 +442,7 @@ public partial class App : WpfApp
         }
     }
 
-    protected override async void OnExit(ExitEventArgs e)
+    protected override void OnExit(ExitEventArgs e)
     {
         try
         {
@@ -460,8 +460,9 @@ public partial class App : WpfApp
             // reaches the hook, so an end still requested at exit is confirmed here.
             if (_services?.SessionLifecycle is { State: SessionLifecycleState.EndingRequested } lifecycle)
                 lifecycle.ConfirmEndAsync().GetAwaiter().GetResult();
+            // Waited for here, since an awaiting OnExit would return before the disposals below.
             if (_services is not null)
-                await _services.Monitoring.StopSessionAsync();
+                _services.Monitoring.StopSessionAsync().GetAwaiter().GetResult();
         }
         catch
         {

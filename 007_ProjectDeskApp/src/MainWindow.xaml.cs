@@ -106,7 +106,10 @@ public partial class MainWindow:Window
         }
 
         Show();
-        WindowState=WindowState.Normal;
+        if(WindowState==WindowState.Minimized)
+        {
+            WindowState=WindowState.Normal;
+        }
         Activate();
     }
 
@@ -512,10 +515,17 @@ public partial class MainWindow:Window
         // hidden; the dashboard cards only while visible.
         _=Dispatcher.InvokeAsync(async()=>
         {
-            await RefreshPendingInternalAsync();
-            if(IsVisible)
+            try
             {
-                await RefreshDashboardCardsAsync();
+                await RefreshPendingInternalAsync();
+                if(IsVisible)
+                {
+                    await RefreshDashboardCardsAsync();
+                }
+            }
+            catch(Exception ex)
+            {
+                StatusLine.Text=ex.Message;
             }
         });
     }

@@ -152,10 +152,11 @@ public sealed class GlobalHotkeyService : IDisposable
         _disposed = true;
         UnregisterAll();
 
+        // The source is the owner window's own, so only the hook is removed; disposing it would
+        // destroy the window's handle.
         if (_source is not null)
         {
             _source.RemoveHook(WndProc);
-            _source.Dispose();
             _source = null;
         }
     }

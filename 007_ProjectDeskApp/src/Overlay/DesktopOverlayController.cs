@@ -221,12 +221,13 @@ public sealed class DesktopOverlayController : IDisposable
         try
         {
             // Visibility is read from disk and written back, so the toggle survives restarts and
-            // stays consistent with saved settings.
+            // stays consistent with saved settings; the window toggles before the write, so a
+            // failed save does not block it.
             var settings = await AppSettings.LoadAsync();
             if (!settings.OverlayEnabled) return;
             settings.OverlayVisible = !settings.OverlayVisible;
-            await settings.SaveAsync();
             _window?.SetVisible(settings.OverlayVisible);
+            await settings.SaveAsync();
         }
         catch
         {
