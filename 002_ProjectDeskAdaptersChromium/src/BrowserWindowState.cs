@@ -63,13 +63,17 @@ public static class BrowserWindowStateStore
         // Blank ids are dropped without error, since they cannot serve as keys.
         if (string.IsNullOrWhiteSpace(state.LogicalBrowserWindowId)) return;
         // Chrome and Edge each run their own host on this one file: the other's newer writes are
-        // taken up first, so the write below keeps their windows.
-        ReloadIfStale();
-        ByLogicalId[state.LogicalBrowserWindowId] = state;
-        // A zero handle adds no mapping; the state is still stored and reachable through the
-        // zero-handle lookup.
-        if (state.Hwnd != 0) HwndToLogical[state.Hwnd] = state.LogicalBrowserWindowId;
-        Persist();
+        // taken up first, so the write below keeps their windows. The lock keeps a reload on
+        // another thread from clearing the new state before it is written.
+        lock (FileSync)
+        {
+            ReloadIfStale();
+            ByLogicalId[state.LogicalBrowserWindowId] = state;
+            // A zero handle adds no mapping; the state is still stored and reachable through the
+            // zero-handle lookup.
+            if (state.Hwnd != 0) HwndToLogical[state.Hwnd] = state.LogicalBrowserWindowId;
+            Persist();
+        }
     }
 
     public static void AssociateHwnd(string logicalId, nint hwnd)

@@ -105,16 +105,17 @@ internal static class ExplorerFolderResolver
                     continue;
                 }
 
+                object? document = null, folder = null, self = null;
                 try
                 {
                     var hwndValue = Invoke(item, "HWND");
                     if (hwndValue is null) continue;
 
-                    var document = GetProperty(item, "Document");
-                    var folder = document is null ? null : GetProperty(document, "Folder");
+                    document = GetProperty(item, "Document");
+                    folder = document is null ? null : GetProperty(document, "Folder");
                     // Any null along the Document, Folder, Self chain (for example a window
                     // showing a non-folder view) skips the window without an exception.
-                    var self = folder is null ? null : GetProperty(folder, "Self");
+                    self = folder is null ? null : GetProperty(folder, "Self");
 
                     if (self is null || GetProperty(self, "Path") is not string path || string.IsNullOrWhiteSpace(path))
                     {
@@ -130,8 +131,11 @@ internal static class ExplorerFolderResolver
                 }
                 finally
                 {
-                    // Each item is released even after a failure, so a bad window does not leak
-                    // its RCW.
+                    // Each item and the objects read from it are released even after a failure, so
+                    // a bad window does not leak their RCWs.
+                    Release(self);
+                    Release(folder);
+                    Release(document);
                     Release(item);
                 }
             }

@@ -65,7 +65,7 @@ public sealed class FileExplorerAdapter : IApplicationAdapter
         {
             // UseShellExecute lets the shell resolve explorer.exe; the returned process may exit
             // at once when an existing Explorer instance takes over the window.
-            var proc = Process.Start(new ProcessStartInfo(plan.Executable ?? "explorer.exe", plan.Arguments ?? string.Empty)
+            using var proc = Process.Start(new ProcessStartInfo(plan.Executable ?? "explorer.exe", plan.Arguments ?? string.Empty)
             {
                 UseShellExecute = true
             });
