@@ -65,11 +65,11 @@ public static class ProcessLaunch
         }
         else if (string.IsNullOrWhiteSpace(arguments) && NeedsCommandLineSplit(trimmed))
         {
-            const string samePathError = "Não foi possível interpretar o comando de lançamento.";
+            const string parseError = "Não foi possível interpretar o comando de lançamento.";
 
             if (!TrySplitCommandLine(trimmed, out var splitExecutable, out var splitArguments))
             {
-                error = samePathError;
+                error = parseError;
                 return false;
             }
 
@@ -223,8 +223,7 @@ public static class ProcessLaunch
             executable = remainder.Slice(0, closeQuote).ToString();
             // A quoted name followed directly by text, as in "a"b, yields arguments "b" with no
             // space needed.
-            var rest = remainder.Slice(closeQuote + 1).TrimStart();
-            arguments = rest.ToString();
+            arguments = remainder.Slice(closeQuote + 1).TrimStart().ToString();
             return !string.IsNullOrWhiteSpace(executable);
         }
 
