@@ -11,7 +11,7 @@ namespace ProjectDesk.Application.Privacy;
 /// </summary>
 public sealed class LocalDataMaintenance(SqliteConnectionFactory connections, LayoutIntentRepository layouts)
 {
-    /// <summary>The Chromium state file (BrowserWindowStateStore.StorePath in 002), beside the database.</summary>
+    /// <summary>The Chromium state file (BrowserWindowStateStore.StorePath in ProjectDesk.Adapters.Chromium), beside the database.</summary>
     private const string BrowserStateFileName = "browser-state.json";
     private const string ExportFolderName = "exports";
 

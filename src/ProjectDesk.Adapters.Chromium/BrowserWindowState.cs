@@ -165,8 +165,7 @@ public static class BrowserWindowStateStore
                 var dir = Path.GetDirectoryName(StorePath);
                 if (!string.IsNullOrEmpty(dir))
                     Directory.CreateDirectory(dir);
-                var arr = ByLogicalId.Values.ToArray();
-                File.WriteAllText(StorePath, JsonSerializer.Serialize(arr));
+                File.WriteAllText(StorePath, JsonSerializer.Serialize(ByLogicalId.Values.ToArray()));
                 // Stamps the load time with our own write's mtime, so ReloadIfStale skips re-reading
                 // the file just written but not a later write of another process.
                 _lastLoadUtc = File.GetLastWriteTimeUtc(StorePath);
@@ -196,9 +195,9 @@ public static class BrowserWindowStateStore
                 // Reloads only when another writer touched the file after our last load or write.
                 if (mtime <= _lastLoadUtc) return;
 
-                var buf = File.ReadAllText(StorePath);
+                var json = File.ReadAllText(StorePath);
                 // A literal JSON null deserializes to null and is treated as an empty store.
-                var arr = JsonSerializer.Deserialize<BrowserWindowState[]>(buf) ?? Array.Empty<BrowserWindowState>();
+                var arr = JsonSerializer.Deserialize<BrowserWindowState[]>(json) ?? Array.Empty<BrowserWindowState>();
                 // Replaces the whole in-memory set with the file contents; handle mappings are
                 // rebuilt only from states that still carry a nonzero Hwnd.
                 ByLogicalId.Clear();
