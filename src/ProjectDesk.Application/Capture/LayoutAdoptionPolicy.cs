@@ -86,10 +86,10 @@ public sealed class LayoutAdoptionPolicy
 
             var active = await _layouts.GetActiveAsync(cancellationToken).ConfigureAwait(false);
 
-            // Ubuntu rev54: when the capture pipeline already persisted this exact snapshot
-            // (CaptureWriteGate.ShouldPersist → CaptureSessionAsync(true)), handing it in removes one
+            // When the capture pipeline already persisted this exact snapshot
+            // (WindowMonitorService.CaptureSafeAsync → CaptureCoordinator.CaptureOnceAsync), handing it in removes one
             // back-to-back re-enumeration. Null keeps the legacy standalone capture.
-            // Ubuntu rev51: when the host did not classify a real change, the latest persisted snapshot is
+            // When the host did not classify a real change, the latest persisted snapshot is
             // examined instead, so a layout already linked to it is not adopted again on every stable tick.
             var snapshot = observedSnapshot;
             if (snapshot is null)
@@ -127,7 +127,7 @@ public sealed class LayoutAdoptionPolicy
                 {
                     return;
                 }
-                // The snapshot is saved with the ActiveLayoutSource role before activation, so the
+                // The snapshot is saved with the StableLayout role before activation, so the
                 // layout can reference a persisted row.
                 var initial = snapshot;
                 initial.CaptureRole = CaptureRole.StableLayout;
@@ -157,11 +157,11 @@ public sealed class LayoutAdoptionPolicy
                 return;
             }
 
-            // A just-cancelled pending is a STRONGER rejection of that state than its mere existence
-            // (Ubuntu rev40). An armed entry carries none of this state's windows, so after a Cancel the capture the
+            // A just-cancelled pending is a STRONGER rejection of that state than its mere existence.
+            // An armed entry carries none of this state's windows, so after a Cancel the capture the
             // operating hook observed still looks identical to the armed composition and adoption
             // would un-cancel it. Workspace ACTIVATION is a deliberate positive opt-in and must still
-            // supersede (Ubuntu rev754). The stale threshold is retained for diagnostics only and no longer
+            // supersede. The stale threshold is retained for diagnostics only and no longer
             // blocks adoption.
             if (!LayoutAdoptionDecision.TryGetCarryPending(now, active.Entries, _stalePendingHours,
                     out var carryPending, out var blocked) || blocked)
@@ -169,14 +169,14 @@ public sealed class LayoutAdoptionPolicy
                 return;
             }
 
-            // Ubuntu rev42: capture before any save or lock (single logical-key predicate, §4.6).
+            // Captured before any save or lock (single logical-key predicate).
             var snapshotLogicalKeys = snapshot.WindowSnapshots
                 .Select(w => w.LogicalWindowKey)
                 .Where(k => !string.IsNullOrWhiteSpace(k))
                 .ToHashSet(StringComparer.OrdinalIgnoreCase);
 
-            // Ubuntu rev49 deactivation-apply safety: fulfilled/armed entries whose target is no
-            // longer live flip back to Pending (Ubuntu rev42 semantics, inverted) instead of
+            // Deactivation-apply safety: fulfilled/armed entries whose target is no
+            // longer live flip back to Pending instead of
             // being dropped, so an area the user deliberately deactivated can be found again and
             // reactivated by typing its window name. Computed BEFORE the baseline swap.
             var missingFulfilled = LayoutAdoptionDecision.MissingFulfilledToPending(
@@ -186,7 +186,7 @@ public sealed class LayoutAdoptionPolicy
             // Persist before activation; if this save throws, the catch logs it and the active
             // layout stays as it was.
             await _snapshots.SaveCurrentStateAsync(snapshot, cancellationToken).ConfigureAwait(false);
-            // Ubuntu rev39d: carry pending windows onto the new baseline via ActivateFromAutoAdoptAsync —
+            // Carry pending windows onto the new baseline via ActivateFromAutoAdoptAsync —
             // NEVER the operator path (StartArming would stamp/supersede the just-cancelled hash).
             await _enforcer.ActivateFromAutoAdoptAsync(
                     snapshot,
@@ -200,7 +200,7 @@ public sealed class LayoutAdoptionPolicy
                 carryPending.Count,
                 missingFulfilled.Count);
 
-            // Anchor during quiet period post-promotion too (Ubuntu rev393): every pushed window re-emits
+            // Anchor during quiet period post-promotion too: every pushed window re-emits
             // hook traffic for ~40s; without an anchor the original manual last-activity stays stale
             // and a secondary promotion can be treated as manual idle before automation quiets.
             lock (_sync)

@@ -115,15 +115,15 @@ public static class LayoutEnforcerRules
     public readonly record struct BlankInstanceLaunch(string FileName, string? Arguments = null);
 
     /// <summary>
-    /// AUT-111: lançamento correto se a janela não está aberta. Apps de instância-em-branco
+    /// Lançamento correto se a janela não está aberta. Apps de instância-em-branco
     /// (Obsidian) abrem o cofre pela linha de comando; apps que gerenciam conteúdo
     /// (explorer/browser) nunca.
     /// </summary>
     /// <remarks>
-    /// Caminho do snapshot primeiro: caminhos fixos morrem com o MSIX. Apps de StoreApp
+    /// Caminho do snapshot primeiro: caminhos fixos morrem com o MSIX. Apps da Store
     /// (VS Code, Obsidian) guardam o caminho <c>…\WindowsApps\Package_ver_arq__publisherId\…
     /// </c> que não existe mais; o equivalente imutável é o link
-    /// <c>shell:AppsFolder\Package_ArmazenamentoFamília!App</c>, derivado aqui do mesmo
+    /// <c>shell:AppsFolder\Package_publisherId!App</c>, derivado aqui do mesmo
     /// caminho. Pacote sem família volta a <c>null</c>.
     /// </remarks>
     public static BlankInstanceLaunch? BlankInstanceLaunchFor(WindowSnapshot? saved, bool windowAlreadyOpen)
@@ -165,7 +165,7 @@ public static class LayoutEnforcerRules
 
     /// <summary>
     /// Converte…\WindowsApps\Package_ver_arq__publisherId\rest em
-    /// shell:AppsFolder\Package_ArmazenamentoFamília!App.
+    /// shell:AppsFolder\Package_publisherId!App.
     /// </summary>
     public static bool TryStoreAppsFolderTarget(string? executablePath, out string shellTarget)
     {
@@ -223,7 +223,7 @@ public static class LayoutEnforcerRules
             : (launch.FileName, launch.Arguments ?? string.Empty);
 
     /// <summary>
-    /// AUT-129: pasta do Explorer a abrir se o grupo sumiu. Prioridade do caminho
+    /// Pasta do Explorer a abrir se o grupo sumiu. Prioridade do caminho
     /// salvo: carga → chave lógica. Pasta ausente volta <c>null</c>.
     /// </summary>
     public static string? ExplorerFolderToOpen(WindowSnapshot? saved, bool folderAlreadyOpen)
@@ -253,7 +253,7 @@ public static class LayoutEnforcerRules
     }
 
     /// <summary>
-    /// AUT-129: caminho de pasta do Explorer do snapshot — carga, ou chave lógica
+    /// Caminho de pasta do Explorer do snapshot — carga, ou chave lógica
     /// <c>explorer|pasta</c>.
     /// </summary>
     public static string? GetExplorerFolderPath(WindowSnapshot saved)

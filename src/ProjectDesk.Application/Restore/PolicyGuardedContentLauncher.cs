@@ -4,7 +4,7 @@ using ProjectDesk.Infrastructure.Logging;
 namespace ProjectDesk.Application.Restore;
 
 /// <summary>
-/// AUT-130 (A3) seam — recusa o lançamento de conteúdo fora do ciclo
+/// Recusa o lançamento de conteúdo fora do ciclo
 /// completo (Enforce).
 /// </summary>
 public sealed class PolicyGuardedContentLauncher : IContentLauncher

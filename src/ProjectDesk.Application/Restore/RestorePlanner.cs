@@ -102,7 +102,7 @@ public sealed class RestorePlanner
                      s => s.MissingDesktop && !s.WouldCreate))
         {
             // A missing desktop with a blank name gets no global alert. Its windows still get
-            // their own DesktopNotFound alert if they resolve to no target.
+            // their own MissingDesktop alert if they resolve to no target.
             if (!string.IsNullOrWhiteSpace(space.Name))
                 globalAlerts.Add(new RestorePlanAlert(
                     PlanAlertKind.MissingDesktop,
@@ -223,7 +223,7 @@ public sealed class RestorePlanner
             // A score from 0.5 up to but not including 0.75 counts as weak. For example, 0.6 is
             // still reused but the item is disabled, while 0.75 is enabled. Scores below 0.5 with
             // CanAutoMove get no weak alert.
-            var weak = match.Score is >= 0.5 and < 0.75;
+            var weak = match.Score is >= MatchScore.AmbiguousThreshold and < MatchScore.ProbableThreshold;
             if (weak)
                 alerts.Add(new RestorePlanAlert(PlanAlertKind.WeakMatch,
                     "Correspondência pouco confiável."));
@@ -308,8 +308,8 @@ public sealed class RestorePlanner
                 match.Classification, actions, alerts, "Executável ausente.");
         }
 
-        // Any slash, backslash or "://" in the arguments makes this OpenPath. For example,
-        // "code.exe C:\repo" is classified as OpenPath and not LaunchNew, which changes the
+        // Any slash, backslash or "://" in the arguments makes this OpenPathOrUrl. For example,
+        // "code.exe C:\repo" is classified as OpenPathOrUrl and not Launch, which changes the
         // Launched count only in label.
         var openPath = LooksLikeOpenPathOrUrl(launch);
         actions.Add(new RestorePlanAction(
@@ -328,7 +328,7 @@ public sealed class RestorePlanner
         WindowSnapshot saved,
         Guid? targetDesktop)
     {
-        // A global window never gets MoveToDesktop, even with a target. It still gets monitor and
+        // A global window never gets Move, even with a target. It still gets monitor and
         // state actions.
         if (targetDesktop is not null && !saved.IsGlobal)
             actions.Add(new RestorePlanAction(PlannedActionKind.Move,
@@ -345,7 +345,7 @@ public sealed class RestorePlanner
         List<RestorePlanAlert> alerts,
         MonitorMapper monitorMapper)
     {
-        // A blank saved key produces a null target monitor and no MonitorMissing alert.
+        // A blank saved key produces a null target monitor and no MissingMonitor alert.
         if (string.IsNullOrWhiteSpace(saved.MonitorKey))
             return null;
 
