@@ -52,8 +52,7 @@ public static class SessionStateHasher
                 .Append('|');
         }
 
-        var bytes = Encoding.UTF8.GetBytes(builder.ToString());
-        return Convert.ToHexString(SHA256.HashData(bytes));
+        return Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(builder.ToString())));
     }
 
     /// <summary>

@@ -94,10 +94,10 @@ public sealed class SnapshotHistoryPolicy(
         var cutoff = now.UtcDateTime.Date.AddDays(-RetentionDays);
 
         // Keep the snapshot richest in each day (window_count DESC) within the retention window.
-        foreach (var by in history.Where(s => s.UpdatedAt >= cutoff)
+        foreach (var day in history.Where(s => s.UpdatedAt >= cutoff)
                      .GroupBy(s => s.UpdatedAt.UtcDateTime.Date))
         {
-            keep.Add(by.OrderByDescending(s => s.WindowCount).ThenByDescending(s => s.UpdatedAt).First().Id);
+            keep.Add(day.OrderByDescending(s => s.WindowCount).ThenByDescending(s => s.UpdatedAt).First().Id);
         }
 
         if (layouts is not null)
@@ -116,10 +116,10 @@ public sealed class SnapshotHistoryPolicy(
             // Memories point at a window row, not a session, so each one is resolved to its parent
             // snapshot. This costs one lookup per memory, and a memory whose window is already
             // gone protects nothing.
-            foreach (var memory in memories.Where(m => m.WindowSnapshotId is not null)
+            foreach (var windowSnapshotId in memories.Where(m => m.WindowSnapshotId is not null)
                          .Select(m => m.WindowSnapshotId!.Value))
             {
-                var window = await snapshots.GetWindowByIdAsync(memory, cancellationToken).ConfigureAwait(false);
+                var window = await snapshots.GetWindowByIdAsync(windowSnapshotId, cancellationToken).ConfigureAwait(false);
                 if (window is not null)
                 {
                     keep.Add(window.SessionSnapshotId);

@@ -16,8 +16,8 @@ public sealed class WindowMonitorService : IDisposable
     /// <summary>
     /// WinEvent codes for EVENT_OBJECT_DESTROY and EVENT_OBJECT_LOCATIONCHANGE.
     /// </summary>
-    private const uint EventObjectDestroy = 0x8001;
-    private const uint EventObjectLocationChange = 0x800B;
+    private const uint EventObjectDestroy = NativeMethods.EVENT_OBJECT_DESTROY;
+    private const uint EventObjectLocationChange = NativeMethods.EVENT_OBJECT_LOCATIONCHANGE;
 
     /// <summary>How often to reconcile.</summary>
     public TimeSpan ReconcileInterval { get; }

@@ -1,3 +1,5 @@
+using ProjectDesk.Win32;
+
 namespace ProjectDesk.Application.Hotkeys;
 
 /// <summary>
@@ -17,5 +19,5 @@ public readonly record struct HotkeySpec(uint Modifiers, uint VirtualKey, string
     /// Every bit except 0x4000 survives, so all four modifier flags and any other set bits still
     /// take part in equality.
     /// </summary>
-    private const uint ModifierMask = ~0x4000u;
+    private const uint ModifierMask = ~NativeMethods.MOD_NOREPEAT;
 }

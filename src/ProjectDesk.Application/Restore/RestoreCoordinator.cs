@@ -71,11 +71,11 @@ public sealed class RestoreCoordinator
         _selfMoveGuard = selfMoveGuard;
     }
 
-    /// <summary>Resolver de geometria (Entrega 26). Pode ser injetado depois da criação.</summary>
+    /// <summary>Resolver de geometria. Pode ser injetado depois da criação.</summary>
     public void SetGeometryResolver(ProjectDesk.Application.Topology.PlacementGeometryResolver resolver)
         => _geometryResolver = resolver;
 
-    /// <summary>Guard de auto-movimento (Entrega 26).</summary>
+    /// <summary>Guard de auto-movimento.</summary>
     public void SetSelfMoveGuard(SelfMoveGuard guard) => _selfMoveGuard = guard;
 
     /// <summary>Launcher compartilhado para shell actions "Abrir conteúdo".</summary>
@@ -209,8 +209,7 @@ public sealed class RestoreCoordinator
                 continue;
             }
 
-            var candidates = _windows.EnumerateManageableWindows();
-            var match = await _matcher.MatchAsync(saved, candidates, cancellationToken, reserved).ConfigureAwait(true);
+            var match = await _matcher.MatchAsync(saved, _windows.EnumerateManageableWindows(), cancellationToken, reserved).ConfigureAwait(true);
             if (match.CanAutoMove && match.Candidate is not null)
             {
                 reserved.Add(match.Candidate.Hwnd);
@@ -241,10 +240,10 @@ public sealed class RestoreCoordinator
             // Shorter 600 ms pause between Explorer folder launches, giving each window time to
             // appear before the next match.
             await Task.Delay(TimeSpan.FromMilliseconds(600), cancellationToken).ConfigureAwait(true);
-            var opening = await _matcher.MatchAsync(saved, _windows.EnumerateManageableWindows(), cancellationToken, reserved).ConfigureAwait(true);
-            if (opening.CanAutoMove && opening.Candidate is not null)
+            var openedMatch = await _matcher.MatchAsync(saved, _windows.EnumerateManageableWindows(), cancellationToken, reserved).ConfigureAwait(true);
+            if (openedMatch.CanAutoMove && openedMatch.Candidate is not null)
             {
-                reserved.Add(opening.Candidate.Hwnd);
+                reserved.Add(openedMatch.Candidate.Hwnd);
             }
         }
 
@@ -895,8 +894,7 @@ public sealed class RestoreCoordinator
         }
 
         var desktopId = ResolveTargetDesktop(saved, projectToDesktop, liveDesktops);
-        var manageableWindows = _windows.EnumerateManageableWindows();
-        var match = await _matcher.MatchAsync(saved, manageableWindows, cancellationToken, claimed, desktopId).ConfigureAwait(true);
+        var match = await _matcher.MatchAsync(saved, _windows.EnumerateManageableWindows(), cancellationToken, claimed, desktopId).ConfigureAwait(true);
         // A candidate that is not uniquely identified is never moved, so the wrong duplicate
         // window is not repositioned.
         if (match.Candidate is not null && !match.UniquelyIdentified)
@@ -926,14 +924,14 @@ public sealed class RestoreCoordinator
                 // The app restores its own session; no second instance is started here.
                 if (deferredPass)
                 {
-                    var selfHwnd = await WaitForWindowAsync(saved, null, TimeSpan.FromMilliseconds(400), claimed, cancellationToken, desktopId).ConfigureAwait(true);
-                    if (selfHwnd is null)
+                    var appRestoredHwnd = await WaitForWindowAsync(saved, null, TimeSpan.FromMilliseconds(400), claimed, cancellationToken, desktopId).ConfigureAwait(true);
+                    if (appRestoredHwnd is null)
                     {
                         return Result(saved, RestoreWindowState.RequiresUserAction, match,
                             "Janela ainda não apareceu (o app deve restaurar a própria sessão). Nenhuma nova instância foi iniciada.");
                     }
 
-                    hwnd = selfHwnd;
+                    hwnd = appRestoredHwnd;
                     launched = true;
                 }
                 else
@@ -1137,7 +1135,7 @@ public sealed class RestoreCoordinator
             var candidates = _windows
                 .EnumerateManageableWindows()
                 .Where(w => !claimed.Contains(w.Hwnd))
-                .Where(w => (!processId.HasValue || w.ProcessId == (ulong)processId.Value)
+                .Where(w => (!processId.HasValue || w.ProcessId == processId.Value)
                     && (string.Equals(w.ExecutablePath, saved.ExecutablePath, StringComparison.OrdinalIgnoreCase)
                     || string.Equals(w.ProcessName, saved.ProcessName, StringComparison.OrdinalIgnoreCase)))
                 .ToArray();
@@ -1150,7 +1148,7 @@ public sealed class RestoreCoordinator
             // Relaxed fallback: when exactly one filtered candidate remains and it scores at least
             // 0.5, it is taken even though the matcher did not allow an automatic move. For
             // example, one new window of the launched process scoring 0.6 is accepted.
-            if (match.Candidate is not null && candidates.Length == 1 && match.Score >= 0.5)
+            if (match.Candidate is not null && candidates.Length == 1 && match.Score >= MatchScore.AmbiguousThreshold)
             {
                 return match.Candidate.Hwnd;
             }
@@ -1225,16 +1223,16 @@ public sealed class RestoreCoordinator
             // 800×600.
             x = geometrySaved.LeftPosition ?? 0;
             y = geometrySaved.TopPosition ?? 0;
-            width = Math.Max(100, geometrySaved.Width ?? 800);
-            height = Math.Max(100, geometrySaved.Height ?? 600);
+            width = Math.Max(GeometryClamper.MinWidth, geometrySaved.Width ?? 800);
+            height = Math.Max(GeometryClamper.MinHeight, geometrySaved.Height ?? 600);
             LogBootstrap.Restore.Debug("Monitor ausente para {Key}; usando fallback de coordenadas.", saved.LogicalWindowKey);
         }
 
         // Show command 3 maximizes and 2 minimizes; otherwise the saved ShowCommand is used,
         // defaulting to 1 (normal). Maximized wins over minimized when both flags are set.
         var showCommand = saved.IsMaximized
-            ? 3
-            : saved.IsMinimized ? 2 : saved.ShowCommand ?? 1;
+            ? NativeMethods.SW_SHOWMAXIMIZED
+            : saved.IsMinimized ? NativeMethods.SW_SHOWMINIMIZED : saved.ShowCommand ?? 1;
         var placement = new WindowPlacementInfo(showCommand, 0, x, y, x + width, y + height, 0, 0, 0, 0);
         _windows.SetPlacement(hwnd, placement);
         await Task.Delay(250, cancellationToken).ConfigureAwait(true);
@@ -1263,7 +1261,7 @@ public sealed class RestoreCoordinator
             ProgramName = saved.ProcessName ?? string.Empty,
             Status = state,
             MatchScore = match.Score,
-            MatchedHwnd = hwnd is null ? null : unchecked((long)hwnd.Value),
+            MatchedHwnd = hwnd,
             Message = message
         };
 }

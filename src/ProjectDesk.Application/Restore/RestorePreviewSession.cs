@@ -139,7 +139,7 @@ public sealed class RestorePreviewRow
     public static RestorePreviewRow FromPlanItem(RestorePlanItem item)
     {
         var canToggle = !item.Actions.Any(a => a.Kind == PlannedActionKind.Ignore);
-        var row = new RestorePreviewRow
+        return new RestorePreviewRow
         {
             PlanItem = item,
             IsEnabled = item.Enabled && canToggle,
@@ -156,7 +156,6 @@ public sealed class RestorePreviewRow
             DesktopLabel = item.TargetDesktopName
                 ?? (item.TargetDesktopId is { } id ? id.ToString("D")[..8] : "—"),
         };
-        return row;
     }
 
     /// <summary>

@@ -128,7 +128,7 @@ public sealed class WindowMatcher
         var scored = new List<RankedCandidate>();
 
         // The application identity is owned by Domain, not by the
-        // ApplicationHome adapter. Every registered adapter must use the
+        // individual adapters. Every registered adapter must use the
         // same windows from process, executable, or initial title before
         // its bespoke scoring can apply.
         foreach (var candidate in candidates.Where(c =>
@@ -241,8 +241,8 @@ public sealed class WindowMatcher
         // from the same executable or process; for example, with a best of 0.8, a peer at 0.72
         // counts and one at 0.69 does not.
         var candidatesNearBest = ranked
-            .Where(x => x.Score >= 0.5)
-            .Where(x => Math.Abs(x.Score - best.Score) < 0.1)
+            .Where(x => x.Score >= MatchScore.AmbiguousThreshold)
+            .Where(x => Math.Abs(x.Score - best.Score) < MatchScore.DiscriminationDelta)
             .Where(x => string.Equals(x.Window.ExecutablePath, best.Window.ExecutablePath, StringComparison.OrdinalIgnoreCase)
                         || string.Equals(x.Window.ProcessName, best.Window.ProcessName, StringComparison.OrdinalIgnoreCase))
             .ToArray();
@@ -253,15 +253,15 @@ public sealed class WindowMatcher
         {
             // Candidates whose desktop is unknown (null) are excluded here, so only confirmed
             // same-desktop windows act as evidence.
-            var allowedEvidence = candidatesNearBest
+            var sameDesktopCandidates = candidatesNearBest
                 .Where(x => x.DesktopId.HasValue && x.DesktopId.Value == targetDesktopId)
                 .OrderBy(x => x.Window.Hwnd)
                 .ToArray();
             // Exactly one near-best candidate on the target desktop decides the match outright,
             // even if it is not the top score.
-            if (allowedEvidence.Length == 1)
+            if (sameDesktopCandidates.Length == 1)
             {
-                var selected = allowedEvidence[0];
+                var selected = sameDesktopCandidates[0];
                 return new WindowMatch(
                     selected.Window,
                     adapter,
@@ -273,11 +273,11 @@ public sealed class WindowMatcher
                 };
             }
 
-            if (allowedEvidence.Length > 1)
+            if (sameDesktopCandidates.Length > 1)
             {
                 // Several same-desktop candidates narrow the tie to those windows before the title
                 // and ordinal tie-break runs.
-                candidatesNearBest = allowedEvidence;
+                candidatesNearBest = sameDesktopCandidates;
             }
         }
 

@@ -1,5 +1,6 @@
 using System.IO;
 using System.Text.Json;
+using ProjectDesk.Application.Capture;
 using ProjectDesk.Domain.Enums;
 
 namespace ProjectDesk.Application.Settings;
@@ -80,9 +81,9 @@ public sealed class AppSettings
 
     public List<string> CaptureExcludeTitleContains { get; set; } = new();
 
-    public int SnapshotRecentCount { get; set; } = 20;
+    public int SnapshotRecentCount { get; set; } = SnapshotHistoryPolicy.DefaultRecentSnapshotCount;
 
-    public int SnapshotRetentionDays { get; set; } = 30;
+    public int SnapshotRetentionDays { get; set; } = SnapshotHistoryPolicy.DefaultDailyRetentionDays;
 
     public static string DefaultPath => Path.Combine(
         Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),

@@ -1,6 +1,7 @@
 using ProjectDesk.Domain.Entities;
 using ProjectDesk.Domain.Topology;
 using ProjectDesk.Infrastructure.Sqlite;
+using ProjectDesk.Win32;
 
 namespace ProjectDesk.Application.Topology;
 
@@ -76,13 +77,13 @@ public sealed class PlacementGeometryResolver
             resolved.IsMinimized = false;
             // Maximized maps to show command 3, minimized to 2 and normal to 1, and the two flags
             // are always set so they never disagree with the command.
-            resolved.ShowCommand = 3;
+            resolved.ShowCommand = NativeMethods.SW_SHOWMAXIMIZED;
         }
         else if (string.Equals(variant.ShowState, "Minimized", StringComparison.OrdinalIgnoreCase))
         {
             resolved.IsMinimized = true;
             resolved.IsMaximized = false;
-            resolved.ShowCommand = 2;
+            resolved.ShowCommand = NativeMethods.SW_SHOWMINIMIZED;
         }
         else if (!string.IsNullOrWhiteSpace(variant.ShowState))
         {

@@ -222,15 +222,15 @@ public sealed class WorkspaceCatalog
         // A GUID mismatch can only happen when the match came from a name fallback, so the bound
         // desktop still exists under the same name but with a new id.
         var guidChanged = binding?.WindowsDesktopGuid is { } g && g != match.Id;
-        // Despite its name, this is true when the saved binding name differs from the matched
+        // True when the saved binding name differs from the matched
         // desktop's name, for example after a match by GUID or by workspace name.
-        var nameMatches = !string.IsNullOrWhiteSpace(binding?.WindowsDesktopName)
+        var nameDiverged = !string.IsNullOrWhiteSpace(binding?.WindowsDesktopName)
             && !string.Equals(binding!.WindowsDesktopName, match.Name, StringComparison.OrdinalIgnoreCase);
 
         // Any drift, or a workspace with no windows in the snapshot, downgrades to Partial; the
         // no-windows text takes priority over the GUID text, which takes priority over the name
         // text.
-        if (guidChanged || nameMatches || windowCount == 0)
+        if (guidChanged || nameDiverged || windowCount == 0)
         {
             var detail = windowCount == 0
                 ? "Nenhuma janela deste workspace no último snapshot."
