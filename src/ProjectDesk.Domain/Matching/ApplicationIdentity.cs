@@ -13,7 +13,7 @@ public static class ApplicationIdentity
         string? otherProcessName,
         string? otherExecutablePath)
     {
-        var sameExecutable = SameValue(Trim(executablePath), Trim(otherExecutablePath));
+        var sameExecutable = SameValue(TrimTrailingSeparators(executablePath), TrimTrailingSeparators(otherExecutablePath));
         var sameProcess = SameValue(processName, otherProcessName);
 
         return sameExecutable || sameProcess || !HasIdentity(processName, executablePath)
@@ -30,5 +30,5 @@ public static class ApplicationIdentity
     /// <summary>
     /// Only trailing separators are removed, so "C:\App\" and "C:\App" compare equal.
     /// </summary>
-    private static string? Trim(string? path) => path?.TrimEnd('\\', '/');
+    private static string? TrimTrailingSeparators(string? path) => path?.TrimEnd('\\', '/');
 }

@@ -41,8 +41,7 @@ public static class StableMonitorIdentity
         // one becomes "-".
         if (!string.IsNullOrWhiteSpace(serialNumber) && (!string.IsNullOrWhiteSpace(manufacturer) || !string.IsNullOrWhiteSpace(model)))
         {
-            var composite = "edid-fields";
-            return NormalizeKey(composite, $"{manufacturer ?? "-"}|{model ?? "-"}|{serialNumber}");
+            return NormalizeKey("edid-fields", $"{manufacturer ?? "-"}|{model ?? "-"}|{serialNumber}");
         }
 
         if (!string.IsNullOrWhiteSpace(connectorId))
