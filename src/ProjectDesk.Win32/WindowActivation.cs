@@ -42,10 +42,9 @@ public static class WindowActivation
             var foreground = GetForegroundWindow();
             // This is the thread that owns the target window; only the thread id is used and the
             // process id is discarded.
-            var foregroundThread = GetWindowThreadProcessId(hwnd, out _);
-            // Despite the name this holds the thread id of the current foreground window, or zero
-            // when there is none.
-            var foregroundProcessId = foreground == 0 ? 0u : GetWindowThreadProcessId(foreground, out _);
+            var targetThread = GetWindowThreadProcessId(hwnd, out _);
+            // The thread id of the current foreground window, or zero when there is none.
+            var foregroundThread = foreground == 0 ? 0u : GetWindowThreadProcessId(foreground, out _);
             var currentThread = GetCurrentThreadId();
 
             var attachedForegroundThread = false;
@@ -54,16 +53,16 @@ public static class WindowActivation
             {
                 // Attaching a thread to itself is skipped, and a zero id means no foreground
                 // window to borrow input state from.
-                if (foregroundProcessId != 0 && foregroundProcessId != currentThread)
+                if (foregroundThread != 0 && foregroundThread != currentThread)
                 {
-                    attachedForegroundThread = AttachThreadInput(currentThread, foregroundProcessId, true);
+                    attachedForegroundThread = AttachThreadInput(currentThread, foregroundThread, true);
                 }
 
                 // Skipped when the target shares the foreground thread, because that input queue
                 // is already attached.
-                if (foregroundThread != 0 && foregroundThread != currentThread && foregroundThread != foregroundProcessId)
+                if (targetThread != 0 && targetThread != currentThread && targetThread != foregroundThread)
                 {
-                    attachedTargetThread = AttachThreadInput(currentThread, foregroundThread, true);
+                    attachedTargetThread = AttachThreadInput(currentThread, targetThread, true);
                 }
 
                 SetForegroundWindow(hwnd);
@@ -74,12 +73,12 @@ public static class WindowActivation
                 // queues are never left joined.
                 if (attachedTargetThread)
                 {
-                    AttachThreadInput(currentThread, foregroundThread, false);
+                    AttachThreadInput(currentThread, targetThread, false);
                 }
 
                 if (attachedForegroundThread)
                 {
-                    AttachThreadInput(currentThread, foregroundProcessId, false);
+                    AttachThreadInput(currentThread, foregroundThread, false);
                 }
             }
         }

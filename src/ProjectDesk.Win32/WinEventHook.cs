@@ -28,7 +28,7 @@ public sealed class WinEventHook : IDisposable
     /// The delegate is kept in a field so it stays alive while native code holds the callback
     /// pointer.
     /// </summary>
-    private readonly WinEventDelegate _callback;
+    private readonly WinEventProc _callback;
     private nint _hook;
     private bool _disposed;
 
