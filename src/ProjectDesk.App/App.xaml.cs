@@ -83,8 +83,8 @@ public partial class App : WpfApp
         {
             // Settings are read synchronously so the theme is in place before the window is built.
             // Any failure falls back to Dark.
-            var theme = AppSettings.LoadAsync().GetAwaiter().GetResult();
-            ThemeService.Apply(theme.Theme);
+            var settings = AppSettings.LoadAsync().GetAwaiter().GetResult();
+            ThemeService.Apply(settings.Theme);
         }
         catch
         {
@@ -244,17 +244,17 @@ public partial class App : WpfApp
 
             var previewOnly = e.Args.Contains("--preview", StringComparer.OrdinalIgnoreCase);
             var restoreAuto = e.Args.Contains("--restore-auto", StringComparer.OrdinalIgnoreCase);
-            var autoRestore = e.Args.Contains("--restore", StringComparer.OrdinalIgnoreCase);
+            var restoreSwitch = e.Args.Contains("--restore", StringComparer.OrdinalIgnoreCase);
 
-            if (previewOnly || restoreAuto || autoRestore)
+            if (previewOnly || restoreAuto || restoreSwitch)
             {
                 // "--preview" only gives preview mode when no restore switch is present.
                 // "--restore" forces auto only if settings.AutoRestore is on. With "--preview
                 // --restore" and AutoRestore off, both flags are false and the interactive preview
                 // path runs.
                 await StartupRestoreCliAsync(
-                    previewOnly && !autoRestore && !restoreAuto,
-                    restoreAuto || (autoRestore && settings.AutoRestore),
+                    previewOnly && !restoreSwitch && !restoreAuto,
+                    restoreAuto || (restoreSwitch && settings.AutoRestore),
                     settings.MonitoringEnabled).ConfigureAwait(true);
             }
             else if (settings.MonitoringEnabled)
@@ -369,9 +369,9 @@ public partial class App : WpfApp
         // tried. The last resort returns ProcessPath as is, possibly null.
         foreach (var candidate in new[] { "WorkspaceRestore.exe", "ProjectDesk.Restore.exe" })
         {
-            var next = Path.Combine(AppContext.BaseDirectory, candidate);
-            if (File.Exists(next))
-                return next;
+            var candidatePath = Path.Combine(AppContext.BaseDirectory, candidate);
+            if (File.Exists(candidatePath))
+                return candidatePath;
         }
 
         return processPath;
@@ -398,7 +398,7 @@ public partial class App : WpfApp
                     var result = await _services.Restore.RestoreLatestAsync(RestoreMode.Automatic, cts.Token).ConfigureAwait(true);
                     _mainWindow.ShowRestoreResult(result);
                     _mainWindow.SelectRestoreTab();
-                    _mainWindow.RefreshPendingAsync();
+                    _mainWindow.RefreshPending();
                 }
                 else
                 {

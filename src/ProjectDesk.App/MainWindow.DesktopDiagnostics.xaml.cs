@@ -117,7 +117,7 @@ public sealed partial class MainWindow : Window
                 .FirstOrDefault();
             var mon = MonitorEnumerator.MatchByWindow(w.Hwnd);
             var line = new DiagnosticWindowLine(
-                (nint)w.Hwnd,
+                w.Hwnd,
                 Truncate(ProjectDeskWindow.FormatProcessDisplayName(w.ProcessName), 22),
                 adapter?.AdapterId ?? "?",
                 string.IsNullOrWhiteSpace(w.Title) ? "(sem título)" : Truncate(w.Title.Trim(), 80),
@@ -189,12 +189,12 @@ public sealed partial class MainWindow : Window
         // Read once after pass 1, so all pending windows are checked against the same current
         // desktop.
         currentDesktopSpaceName = currentDesktopId is { } cid
-            && desktopNamesById.TryGetValue(cid, out var csn)
-                ? csn
+            && desktopNamesById.TryGetValue(cid, out var currentName)
+                ? currentName
                 : null;
         currentDesktopOrder = currentDesktopId is { } cid2
-            && desktopIndexById.TryGetValue(cid2, out var cord)
-                ? cord
+            && desktopIndexById.TryGetValue(cid2, out var currentOrder)
+                ? currentOrder
                 : int.MaxValue;
 
         // Pass 2: classify leftover windows via (a) another window of the same process,

@@ -508,10 +508,10 @@ public partial class MainWindow : Window
         var spaces = await _services.ProjectSpaces.ListAsync();
         // Duplicate space names (any case) collapse to one key holding the lowest SortOrder, so
         // ToDictionary can't throw on duplicates.
-        var spaceNames = spaces
+        var spaceSortByName = spaces
             .GroupBy(s => s.Name, StringComparer.OrdinalIgnoreCase)
             .ToDictionary(g => g.Key, g => g.Min(s => s.SortOrder), StringComparer.OrdinalIgnoreCase);
-        var groups = BuildPendingGroups(rows, spaceNames);
+        var groups = BuildPendingGroups(rows, spaceSortByName);
 
         PendingGroups.ItemsSource = groups;
         // Empty state and button availability follow the row count, not the group count.

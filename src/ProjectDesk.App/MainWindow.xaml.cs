@@ -498,7 +498,7 @@ public partial class MainWindow:Window
     /// <summary>
     /// Fire-and-forget: any fault in the refresh is not observed by the caller.
     /// </summary>
-    public void RefreshPendingAsync()
+    public void RefreshPending()
     {
         _=RefreshPendingInternalAsync();
     }

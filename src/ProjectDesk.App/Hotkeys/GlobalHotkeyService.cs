@@ -46,7 +46,7 @@ public sealed class GlobalHotkeyService : IDisposable
 
         // Keys are display names, also used in validation messages. The overlay hotkey is
         // validated here for conflicts, but not registered.
-        var dictionary = new Dictionary<string, string>
+        var namedHotkeys = new Dictionary<string, string>
         {
             ["Capturar"] = settings.CaptureHotkey,
             ["Prévia"] = settings.PreviewHotkey,
@@ -55,7 +55,7 @@ public sealed class GlobalHotkeyService : IDisposable
             ["Overlay"] = settings.OverlayHotkey,
         };
 
-        if (!HotkeySyntax.TryValidateSet(dictionary, out var normalized, out var validationError))
+        if (!HotkeySyntax.TryValidateSet(namedHotkeys, out var normalized, out var validationError))
         {
             // If any shortcut in the set is invalid, every registration is dropped, so no partial
             // set stays active.
@@ -99,8 +99,7 @@ public sealed class GlobalHotkeyService : IDisposable
             var id = BaseHotkeyId + (int)action;
             // MOD_NOREPEAT stops holding a key from firing repeated WM_HOTKEY messages.
             var modifiers = spec.Modifiers | NativeMethods.MOD_NOREPEAT;
-            var ok = NativeMethods.RegisterHotKey(hwnd, id, modifiers, spec.VirtualKey);
-            if (!ok)
+            if (!NativeMethods.RegisterHotKey(hwnd, id, modifiers, spec.VirtualKey))
             {
                 errors.Add($"{DescribeAction(action)} ({spec.NormalizedText}) não pôde ser registrado — provavelmente já está em uso por outro aplicativo.");
                 continue;
@@ -132,11 +131,11 @@ public sealed class GlobalHotkeyService : IDisposable
 
         // wParam holds the hotkey id; subtracting the base gives the action value. Ids outside the
         // action range are left for other handlers.
-        var id = wParam.ToInt32() - BaseHotkeyId;
-        if (id >= (int)GlobalHotkeyAction.Capture && id <= (int)GlobalHotkeyAction.ToggleMain)
+        var actionValue = wParam.ToInt32() - BaseHotkeyId;
+        if (actionValue >= (int)GlobalHotkeyAction.Capture && actionValue <= (int)GlobalHotkeyAction.ToggleMain)
         {
             handled = true;
-            HotkeyPressed?.Invoke((GlobalHotkeyAction)id);
+            HotkeyPressed?.Invoke((GlobalHotkeyAction)actionValue);
         }
 
         return 0;

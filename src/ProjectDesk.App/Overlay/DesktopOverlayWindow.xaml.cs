@@ -280,11 +280,10 @@ public partial class DesktopOverlayWindow : Window
                 return false;
             }
 
-            var presentationSource = PresentationSource.FromVisual(this);
-            var transform = presentationSource?.CompositionTarget;
-            if (transform is not null)
+            var compositionTarget = PresentationSource.FromVisual(this)?.CompositionTarget;
+            if (compositionTarget is not null)
             {
-                var topLeftDip = transform.TransformFromDevice.Transform(
+                var topLeftDip = compositionTarget.TransformFromDevice.Transform(
                     new Point(rect.Left, rect.Top));
                 leftDip = topLeftDip.X;
                 topDip = topLeftDip.Y;
@@ -352,11 +351,10 @@ public partial class DesktopOverlayWindow : Window
 
     private (double Dx, double Dy) PixelsToDipDelta(int dxPx, int dyPx)
     {
-        var presentationSource = PresentationSource.FromVisual(this);
-        var transform = presentationSource?.CompositionTarget;
-        if (transform is not null)
+        var compositionTarget = PresentationSource.FromVisual(this)?.CompositionTarget;
+        if (compositionTarget is not null)
         {
-            var delta = transform.TransformFromDevice.Transform(new Vector(dxPx, dyPx));
+            var delta = compositionTarget.TransformFromDevice.Transform(new Vector(dxPx, dyPx));
             return (delta.X, delta.Y);
         }
 
@@ -369,11 +367,10 @@ public partial class DesktopOverlayWindow : Window
     /// </summary>
     private (int X, int Y) DipToPixels(double leftDip, double topDip)
     {
-        var presentationSource = PresentationSource.FromVisual(this);
-        var transform = presentationSource?.CompositionTarget;
-        if (transform is not null)
+        var compositionTarget = PresentationSource.FromVisual(this)?.CompositionTarget;
+        if (compositionTarget is not null)
         {
-            var point = transform.TransformToDevice.Transform(new Point(leftDip, topDip));
+            var point = compositionTarget.TransformToDevice.Transform(new Point(leftDip, topDip));
             return ((int)Math.Round(point.X), (int)Math.Round(point.Y));
         }
 
@@ -522,17 +519,17 @@ public partial class DesktopOverlayWindow : Window
             return;
         }
 
-        var ex = NativeMethods.GetWindowLongPtr(handle, NativeMethods.GWL_EXSTYLE);
+        var exStyle = NativeMethods.GetWindowLongPtr(handle, NativeMethods.GWL_EXSTYLE);
         if (enabled)
         {
-            ex |= NativeMethods.WS_EX_TRANSPARENT;
+            exStyle |= NativeMethods.WS_EX_TRANSPARENT;
         }
         else
         {
-            ex &= ~NativeMethods.WS_EX_TRANSPARENT;
+            exStyle &= ~NativeMethods.WS_EX_TRANSPARENT;
         }
 
-        NativeMethods.SetWindowLongPtr(handle, NativeMethods.GWL_EXSTYLE, ex);
+        NativeMethods.SetWindowLongPtr(handle, NativeMethods.GWL_EXSTYLE, exStyle);
     }
 
     private void ApplyExtendedStyles()
@@ -543,11 +540,11 @@ public partial class DesktopOverlayWindow : Window
             return;
         }
 
-        var ex = NativeMethods.GetWindowLongPtr(handle, NativeMethods.GWL_EXSTYLE);
+        var exStyle = NativeMethods.GetWindowLongPtr(handle, NativeMethods.GWL_EXSTYLE);
         // Tool window keeps the overlay out of Alt+Tab. No-activate keeps clicks from taking
         // focus. Layered is needed for click-through.
-        ex |= NativeMethods.WS_EX_TOOLWINDOW | NativeMethods.WS_EX_LAYERED | NativeMethods.WS_EX_NOACTIVATE;
-        NativeMethods.SetWindowLongPtr(handle, NativeMethods.GWL_EXSTYLE, ex);
+        exStyle |= NativeMethods.WS_EX_TOOLWINDOW | NativeMethods.WS_EX_LAYERED | NativeMethods.WS_EX_NOACTIVATE;
+        NativeMethods.SetWindowLongPtr(handle, NativeMethods.GWL_EXSTYLE, exStyle);
     }
 
     /// <summary>
